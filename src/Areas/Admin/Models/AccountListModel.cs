@@ -1,0 +1,5 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Models;
+
+public record AccountListModel : BasePagedListModel<AccountModel>;
