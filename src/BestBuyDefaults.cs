@@ -14,17 +14,17 @@ public class BestBuyDefaults
 
     public static string ConfigurationRouteName => "Plugin.Marketplace.BestBuy.Configuration";
 
-    public static (string Name, string Schedule, int Seconds) ImportOrdersTask =>
-        ($"{SystemName}.ImportOrders", "*/10 * * * *", 600);
+    public static (string Name, string Type, int Seconds) ImportOrdersTask =>
+        ($"{SystemName}.ImportOrders", "MelveVo.Plugin.Marketplace.BestBuy.Services.ImportOrdersTask", 600);
 
-    public static (string Name, string Schedule, int Seconds) SendShipmentsTask =>
-        ($"{SystemName}.SendShipments", "*/5 * * * *", 600);
+    public static (string Name, string Type, int Seconds) SendShipmentsTask =>
+        ($"{SystemName}.SendShipments", "MelveVo.Plugin.Marketplace.BestBuy.Services.SendShipmentsTask", 600);
 
-    public static (string Name, string Schedule, int Seconds) UploadOffersTask =>
-        ($"{SystemName}.UploadOffers", "0 */6 * * *", 1800);
+    public static (string Name, string Type, int Seconds) UploadOffersTask =>
+        ($"{SystemName}.UploadOffers", "MelveVo.Plugin.Marketplace.BestBuy.Services.UploadOffersTask", 1800);
 
-    public static (string Name, string Schedule, int Seconds) SyncPriceStockTask =>
-        ($"{SystemName}.SyncPriceStock", "*/15 * * * *", 900);
+    public static (string Name, string Type, int Seconds) SyncPriceStockTask =>
+        ($"{SystemName}.SyncPriceStock", "MelveVo.Plugin.Marketplace.BestBuy.Services.SyncPriceStockTask", 900);
 
     public static string PaymentMethodSystemName => SystemName;
 
@@ -75,20 +75,20 @@ public class BestBuyDefaults
     [
         new BestBuyMarketplaceInfo(
             BestBuyMarketplace.Canada,
-            "Canada (en)",
+            "CA",
             "Canada (English)",
+            "CAD",
             "https://marketplace.bestbuy.ca",
             "https://marketplace-dev.bestbuy.ca",
-            "CAD",
-            "en-CA"),
+            "bestbuy.ca"),
         new BestBuyMarketplaceInfo(
             BestBuyMarketplace.UnitedStates,
-            "United States (en)",
+            "US",
             "United States (English)",
+            "USD",
             "https://marketplace.bestbuy.com",
             "https://marketplace-dev.bestbuy.com",
-            "USD",
-            "en-US"),
+            "bestbuy.com"),
     ];
 
     public static BestBuyMarketplaceInfo GetMarketplace(BestBuyMarketplace marketplace)

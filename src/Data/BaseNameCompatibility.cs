@@ -16,11 +16,11 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Data
         /// </summary>
         public Dictionary<Type, string> TableNames => new()
         {
-            { typeof(BestBuyAccount), "BestBuyAccount" },
-            { typeof(BestBuyOffer), "BestBuyOffer" },
-            { typeof(BestBuyOrder), "BestBuyOrder" },
-            { typeof(BestBuyOrderLine), "BestBuyOrderLine" },
-            { typeof(BestBuyLog), "BestBuyLog" },
+            { typeof(BestBuyAccount), SchemaMigration.AccountTableName },
+            { typeof(BestBuyOffer), SchemaMigration.OfferTableName },
+            { typeof(BestBuyOrder), SchemaMigration.OrderTableName },
+            { typeof(BestBuyOrderLine), SchemaMigration.OrderLineTableName },
+            { typeof(BestBuyLog), SchemaMigration.LogTableName },
         };
 
         /// <summary>

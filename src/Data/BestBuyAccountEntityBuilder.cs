@@ -18,20 +18,19 @@ public class BestBuyAccountEntityBuilder : NopEntityBuilder<BestBuyAccount>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table.WithColumn(nameof(BestBuyAccount.Name)).AsString(400).NotNullable()
-            .WithColumn(nameof(BestBuyAccount.BillingAddress)).AsString(400).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BillingCity)).AsString(400).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BillingCountry)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BillingDCountry)).AsString(400).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BillingPhone)).AsString(20).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BillingState)).AsString(3).Nullable()
-            .WithColumn(nameof(BestBuyAccount.BuilingZip)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyAccount.CustomerName)).AsString(20).Nullable()
-            .WithColumn(nameof(BestBuyAccount.DiscountCode)).AsString(10).Nullable()
-            .WithColumn(nameof(BestBuyAccount.DiscountType)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyAccount.LastOrderTime)).AsString(2000).Nullable()
-            .WithColumn(nameof(BestBuyAccount.Platform)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyAccount.Secret)).AsString(255).Nullable()
-            .WithColumn(nameof(BestBuyAccount.Status)).AsString(50).Nullable();
+            .WithColumn(nameof(BestBuyAccount.ApiKey)).AsString(400).Nullable()
+            .WithColumn(nameof(BestBuyAccount.CustomApiUrl)).AsString(400).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ShopId)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ShopName)).AsString(400).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ShopState)).AsString(20).Nullable()
+            .WithColumn(nameof(BestBuyAccount.CurrencyCode)).AsString(3).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ReferencePrefix)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ProductIdType)).AsString(20).Nullable()
+            .WithColumn(nameof(BestBuyAccount.OfferStateCode)).AsString(10).Nullable()
+            .WithColumn(nameof(BestBuyAccount.LogisticClass)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyAccount.OfferDescription)).AsString(2000).Nullable()
+            .WithColumn(nameof(BestBuyAccount.ProductTaxCode)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyAccount.DefaultCarrierCode)).AsString(50).Nullable();
     }
 
     #endregion

@@ -17,7 +17,9 @@ public class BestBuyLogEntityBuilder : NopEntityBuilder<BestBuyLog>
     /// <param name="table">Create table expression builder</param>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(BestBuyLog.Body)).AsString(400).Nullable();
+        table.WithColumn(nameof(BestBuyLog.Sku)).AsString(400).Nullable()
+            .WithColumn(nameof(BestBuyLog.Message)).AsString(4000).Nullable()
+            .WithColumn(nameof(BestBuyLog.Details)).AsString(int.MaxValue).Nullable();
     }
 
     #endregion

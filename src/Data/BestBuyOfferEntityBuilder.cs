@@ -17,12 +17,12 @@ public class BestBuyOfferEntityBuilder : NopEntityBuilder<BestBuyOffer>
     /// <param name="table">Create table expression builder</param>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(BestBuyOffer.SKU)).AsString(20).NotNullable()
-            .WithColumn(nameof(BestBuyOffer.State)).AsString(100).NotNullable()
-            .WithColumn(nameof(BestBuyOffer.DiscountExDate)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOffer.DiscountPriority)).AsString(400).Nullable()
-            .WithColumn(nameof(BestBuyOffer.DiscountRangeType)).AsString(64).Nullable()
-            .WithColumn(nameof(BestBuyOffer.Error)).AsString(4000).Nullable();
+        table.WithColumn(nameof(BestBuyOffer.Reference)).AsString(100).Nullable()
+            .WithColumn(nameof(BestBuyOffer.Gtin)).AsString(100).Nullable()
+            .WithColumn(nameof(BestBuyOffer.ProductSku)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOffer.ProductTitle)).AsString(400).Nullable()
+            .WithColumn(nameof(BestBuyOffer.DataHash)).AsString(64).Nullable()
+            .WithColumn(nameof(BestBuyOffer.LastError)).AsString(4000).Nullable();
     }
 
     #endregion

@@ -17,16 +17,16 @@ public class BestBuyOrderEntityBuilder : NopEntityBuilder<BestBuyOrder>
     /// <param name="table">Create table expression builder</param>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(BestBuyOrder.OrderId)).AsString(50).NotNullable()
-            .WithColumn(nameof(BestBuyOrder.CustomerFirstname)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOrder.CustomerLastname)).AsString(30).Nullable()
-            .WithColumn(nameof(BestBuyOrder.PaymentCurrencyCode)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOrder.SellerName)).AsString(100).Nullable()
-            .WithColumn(nameof(BestBuyOrder.ShippingCompany)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOrder.ShippingCountry)).AsString(3).Nullable()
-            .WithColumn(nameof(BestBuyOrder.OrderLog)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOrder.BillingCity)).AsString(100).Nullable()
-            .WithColumn(nameof(BestBuyOrder.Error)).AsString(4000).Nullable();
+        table.WithColumn(nameof(BestBuyOrder.BestBuyOrderId)).AsString(50).NotNullable()
+            .WithColumn(nameof(BestBuyOrder.CommercialId)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOrder.MiraklState)).AsString(30).Nullable()
+            .WithColumn(nameof(BestBuyOrder.ShippingTypeCode)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOrder.ShippingTypeLabel)).AsString(100).Nullable()
+            .WithColumn(nameof(BestBuyOrder.ShippingZoneCode)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOrder.CurrencyCode)).AsString(3).Nullable()
+            .WithColumn(nameof(BestBuyOrder.CarrierCode)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOrder.TrackingNumber)).AsString(100).Nullable()
+            .WithColumn(nameof(BestBuyOrder.LastError)).AsString(4000).Nullable();
     }
 
     #endregion

@@ -17,12 +17,11 @@ public class BestBuyOrderLineEntityBuilder : NopEntityBuilder<BestBuyOrderLine>
     /// <param name="table">Create table expression builder</param>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(BestBuyOrderLine.ItemKey)).AsString(50).NotNullable()
-            .WithColumn(nameof(BestBuyOrderLine.Price)).AsString(100).Nullable()
-            .WithColumn(nameof(BestBuyOrderLine.ShippingPrice)).AsString(50).Nullable()
-            .WithColumn(nameof(BestBuyOrderLine.CanRefund)).AsString(400).Nullable()
-            .WithColumn(nameof(BestBuyOrderLine.BundleTotal)).AsString(30).Nullable()
-            .WithColumn(nameof(BestBuyOrderLine.BundleItemKeys)).AsString(10).Nullable();
+        table.WithColumn(nameof(BestBuyOrderLine.OrderLineId)).AsString(50).NotNullable()
+            .WithColumn(nameof(BestBuyOrderLine.MiraklState)).AsString(30).Nullable()
+            .WithColumn(nameof(BestBuyOrderLine.OfferSku)).AsString(100).Nullable()
+            .WithColumn(nameof(BestBuyOrderLine.ProductSku)).AsString(50).Nullable()
+            .WithColumn(nameof(BestBuyOrderLine.ProductTitle)).AsString(400).Nullable();
     }
 
     #endregion

@@ -75,7 +75,7 @@ public class SchemaMigration : Migration
 
         // Offer indexes (per-account unique GTIN/reference + supporting indexes)
         CreateIndexIfMissing(OfferTableName, OfferUniqueGtinIndex,  true,  nameof(Domain.BestBuyOffer.AccountId), nameof(Domain.BestBuyOffer.Gtin));
-        CreateIndexIfMissing(OfferTableName, OfferUniqueRefIndex,   true,  nameof(Domain.BestBuyOffer.AccountId), nameof(Domain.BestBuyOffer.OfferSku));
+        CreateIndexIfMissing(OfferTableName, OfferUniqueRefIndex,   true,  nameof(Domain.BestBuyOffer.AccountId), nameof(Domain.BestBuyOffer.Reference));
         CreateIndexIfMissing(OfferTableName, OfferStatusIndex,      false, nameof(Domain.BestBuyOffer.AccountId), nameof(Domain.BestBuyOffer.StatusId));
         CreateIndexIfMissing(OfferTableName, OfferProductIndex,     false, nameof(Domain.BestBuyOffer.ProductId));
         CreateIndexIfMissing(OfferTableName, OfferImportIndex,      false, nameof(Domain.BestBuyOffer.AccountId), nameof(Domain.BestBuyOffer.ImportId));

@@ -1,0 +1,37 @@
+using MelveVo.Plugin.Marketplace.BestBuy;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+using Nop.Data;
+using Nop.Web.Framework.Infrastructure;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelveVo.Plugin.Marketplace.BestBuy.Tests;
+
+/// <summary>A store on a temporary SQLite file, started through the host's registration code.</summary>
+public sealed class TestStore : IDisposable
+{
+    public TestStore()
+    {
+        Folder = Directory.CreateTempSubdirectory("bestbuy-tests").FullName;
+        var services = new ServiceCollection();
+        Data = services.AddNopStandIn(Path.Combine(Folder, "nop.db"), Folder, typeof(BestBuyDefaults).Assembly);
+        Data.MigrateUp(typeof(BestBuyDefaults).Assembly);
+        Services = services.BuildServiceProvider();
+        EngineContext.Current.ServiceProvider = Services;
+        NopStandIn.SeedStoreAsync(Services).GetAwaiter().GetResult();
+    }
+
+    public string Folder { get; }
+    public NopDataSettings Data { get; }
+    public ServiceProvider Services { get; }
+
+    public T Get<T>() => Services.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(Folder, true);
+    }
+}
