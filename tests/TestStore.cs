@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Marketplace.BestBuy;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;
 using Nop.Data;
@@ -15,6 +16,12 @@ public sealed class TestStore : IDisposable
     {
         Folder = Directory.CreateTempSubdirectory("bestbuy-tests").FullName;
         var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            // a loopback port where no licence server listens
+            [TestDataPlugin.LicenseServerUrlKey] = "http://127.0.0.1:9"
+        }).Build());
+        services.AddScoped<TestDataPlugin>(); // until the plug-in's NopStartup is in the build
         Data = services.AddNopStandIn(Path.Combine(Folder, "nop.db"), Folder, typeof(BestBuyDefaults).Assembly);
         Data.MigrateUp(typeof(BestBuyDefaults).Assembly);
         Services = services.BuildServiceProvider();

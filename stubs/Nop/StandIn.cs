@@ -5,6 +5,8 @@ using FluentMigrator;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Configuration;
+using Nop.Core.Events;
+using Nop.Services.Events;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
@@ -31,6 +33,12 @@ namespace Nop.Web.Framework.Infrastructure
             services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
             services.AddSingleton<INopFileProvider>(new NopFileProvider(contentRoot));
             services.AddScoped<ISettingService, SettingService>();
+            services.AddScoped<IStoreContext, StoreContext>();
+            services.AddScoped<IEventPublisher, EventPublisher>();
+            services.AddHttpClient();
+            foreach (var consumer in pluginAssemblies.SelectMany(a => a.GetTypes()).Where(t => !t.IsAbstract))
+                foreach (var type in consumer.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                    services.AddScoped(type, consumer);
             foreach (var settings in typeof(BaseEntity).Assembly.GetTypes().Where(t => typeof(ISettings).IsAssignableFrom(t) && !t.IsInterface))
                 services.AddScoped(settings, provider => typeof(ISettingService).GetMethod(nameof(ISettingService.LoadSettingAsync))
                     .MakeGenericMethod(settings).Invoke(provider.GetRequiredService<ISettingService>(), [0]) is Task task
