@@ -47,6 +47,18 @@ public class BestBuyDefaults
 
     public static int PageSize => 100;
 
+    public static string JsonContentType => "application/json";
+
+    public static string DateFormat => "yyyy-MM-dd'T'HH:mm:ss'Z'";
+
+    public static int MaxOffersPerBatch => 100;
+
+    public static string AccountStateActive => "OPEN";
+
+    public static string UnifiedOrderFlow => "UNIFIED";
+
+    public static string MarketplaceName => "Best Buy Marketplace";
+
     public static string VersionPath => "/version";
 
     public static string AccountPath => "/v1/account";

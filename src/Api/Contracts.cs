@@ -417,3 +417,285 @@ public class OrderCustomer
     [JsonProperty("shipping_address")]
     public OrderAddress ShippingAddress { get; set; }
 }
+
+public class OrderAddress
+{
+    [JsonProperty("firstname")]
+    public string Firstname { get; set; }
+
+    [JsonProperty("lastname")]
+    public string Lastname { get; set; }
+
+    [JsonProperty("company")]
+    public string Company { get; set; }
+
+    [JsonProperty("company2")]
+    public string Company2 { get; set; }
+
+    [JsonProperty("street1")]
+    public string Street1 { get; set; }
+
+    [JsonProperty("street2")]
+    public string Street2 { get; set; }
+
+    [JsonProperty("additional_info")]
+    public string AdditionalInfo { get; set; }
+
+    [JsonProperty("city")]
+    public string City { get; set; }
+
+    [JsonProperty("zip_code")]
+    public string ZipCode { get; set; }
+
+    [JsonProperty("state")]
+    public string State { get; set; }
+
+    [JsonProperty("country")]
+    public string Country { get; set; }
+
+    [JsonProperty("country_iso_code")]
+    public string CountryIsoCode { get; set; }
+
+    [JsonProperty("phone")]
+    public string Phone { get; set; }
+
+    [JsonProperty("phone_secondary")]
+    public string PhoneSecondary { get; set; }
+}
+
+public class OrderLine
+{
+    [JsonProperty("order_line_id")]
+    public string OrderLineId { get; set; }
+
+    [JsonProperty("order_line_state")]
+    public string OrderLineState { get; set; }
+
+    [JsonProperty("order_line_index")]
+    public int? OrderLineIndex { get; set; }
+
+    [JsonProperty("offer_id")]
+    public long? OfferId { get; set; }
+
+    [JsonProperty("offer_sku")]
+    public string OfferSku { get; set; }
+
+    [JsonProperty("product_sku")]
+    public string ProductSku { get; set; }
+
+    [JsonProperty("product_title")]
+    public string ProductTitle { get; set; }
+
+    [JsonProperty("quantity")]
+    public int? Quantity { get; set; }
+
+    [JsonProperty("price_unit")]
+    public decimal? PriceUnit { get; set; }
+
+    [JsonProperty("price")]
+    public decimal? Price { get; set; }
+
+    [JsonProperty("shipping_price")]
+    public decimal? ShippingPrice { get; set; }
+
+    [JsonProperty("total_commission")]
+    public decimal? TotalCommission { get; set; }
+
+    [JsonProperty("taxes")]
+    public List<OrderTax> Taxes { get; set; }
+
+    [JsonProperty("shipping_taxes")]
+    public List<OrderTax> ShippingTaxes { get; set; }
+
+    [JsonProperty("cancelations")]
+    public List<OrderLineQuantity> Cancelations { get; set; }
+
+    [JsonProperty("refunds")]
+    public List<OrderLineQuantity> Refunds { get; set; }
+}
+
+public class OrderLineQuantity
+{
+    [JsonProperty("quantity")]
+    public int? Quantity { get; set; }
+}
+
+public class OrderTax
+{
+    [JsonProperty("amount")]
+    public decimal? Amount { get; set; }
+
+    [JsonProperty("rate")]
+    public decimal? Rate { get; set; }
+}
+
+public class AcceptOrderRequest
+{
+    [JsonProperty("order_lines")]
+    public List<AcceptOrderLine> OrderLines { get; set; } = new();
+}
+
+public class AcceptOrderLine
+{
+    [JsonProperty("id")]
+    public string Id { get; set; }
+
+    [JsonProperty("accepted")]
+    public bool Accepted { get; set; }
+}
+
+public class TrackingRequest
+{
+    [JsonProperty("carrier_code")]
+    public string CarrierCode { get; set; }
+
+    [JsonProperty("carrier_name")]
+    public string CarrierName { get; set; }
+
+    [JsonProperty("tracking_number")]
+    public string TrackingNumber { get; set; }
+}
+
+public class MiraklError
+{
+    [JsonProperty("message")]
+    public string Message { get; set; }
+
+    [JsonProperty("errors")]
+    public List<MiraklErrorDetail> Errors { get; set; }
+}
+
+public class MiraklErrorDetail
+{
+    [JsonProperty("field")]
+    public string Field { get; set; }
+
+    [JsonProperty("message")]
+    public string Message { get; set; }
+}
+
+public class PlatformConfiguration
+{
+    [JsonProperty("features")]
+    public PlatformFeatures Features { get; set; }
+
+    [JsonProperty("platform_name")]
+    public string PlatformName { get; set; }
+
+    [JsonProperty("timezone")]
+    public string Timezone { get; set; }
+}
+
+public class PlatformFeatures
+{
+    [JsonProperty("order_tax_mode")]
+    public string OrderTaxMode { get; set; }
+
+    [JsonProperty("order_workflows")]
+    public PlatformOrderWorkflows OrderWorkflows { get; set; }
+
+    [JsonProperty("shipment")]
+    public PlatformShipmentFeatures Shipment { get; set; }
+
+    [JsonProperty("tax_collection")]
+    public PlatformTaxCollection TaxCollection { get; set; }
+
+    [JsonProperty("lead_time_to_ship_by_sellers_enabled")]
+    public string LeadTimeToShipBySellersEnabled { get; set; }
+
+    [JsonProperty("disable_seller_alternative_carrier")]
+    public bool? DisableSellerAlternativeCarrier { get; set; }
+}
+
+public class PlatformOrderWorkflows
+{
+    [JsonProperty("order_acceptance")]
+    public string OrderAcceptance { get; set; }
+
+    [JsonProperty("shipping_and_billing_details_before_acceptance")]
+    public bool? ShippingAndBillingDetailsBeforeAcceptance { get; set; }
+}
+
+public class PlatformShipmentFeatures
+{
+    [JsonProperty("multi_shipment")]
+    public bool? MultiShipment { get; set; }
+}
+
+public class PlatformTaxCollection
+{
+    [JsonProperty("product_tax_code_mandatory")]
+    public bool? ProductTaxCodeMandatory { get; set; }
+}
+
+public class CarrierList
+{
+    [JsonProperty("carriers")]
+    public List<Carrier> Carriers { get; set; }
+}
+
+public class Carrier
+{
+    [JsonProperty("code")]
+    public string Code { get; set; }
+
+    [JsonProperty("label")]
+    public string Label { get; set; }
+}
+
+public class LogisticClassList
+{
+    [JsonProperty("logistic_classes")]
+    public List<LogisticClass> LogisticClasses { get; set; }
+}
+
+public class LogisticClass
+{
+    [JsonProperty("code")]
+    public string Code { get; set; }
+
+    [JsonProperty("label")]
+    public string Label { get; set; }
+
+    [JsonProperty("description")]
+    public string Description { get; set; }
+}
+
+public class ShippingTypeList
+{
+    [JsonProperty("shipping_types")]
+    public List<ShippingType> ShippingTypes { get; set; }
+}
+
+public class ShippingType
+{
+    [JsonProperty("code")]
+    public string Code { get; set; }
+
+    [JsonProperty("label")]
+    public string Label { get; set; }
+
+    [JsonProperty("mandatory_tracking")]
+    public bool? MandatoryTracking { get; set; }
+}
+
+public class ProductList
+{
+    [JsonProperty("products")]
+    public List<CatalogProduct> Products { get; set; }
+}
+
+public class CatalogProduct
+{
+    [JsonProperty("product_id")]
+    public string ProductId { get; set; }
+
+    [JsonProperty("gtin")]
+    public string Gtin { get; set; }
+
+    [JsonProperty("product_sku")]
+    public string ProductSku { get; set; }
+
+    [JsonProperty("product_title")]
+    public string ProductTitle { get; set; }
+}

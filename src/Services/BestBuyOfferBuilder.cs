@@ -172,7 +172,7 @@ public class BestBuyOfferBuilder
     /// <summary>
     /// Get the GTIN for the product (or combination)
     /// </summary>
-    public virtual string GetGtin(Product product, ProductAttributeCombination combination)
+    public virtual string GetGtin(Product product, ProductAttributeCombination combination = null)
     {
         if (combination is null)
             return NormalizeGtin(product?.Gtin);

@@ -17,7 +17,7 @@ public partial class BestBuyOfferService
                         on offer.ProductId equals product.Id
                     where offer.AccountId == accountId &&
                           offer.ImportId == null &&
-                          (offer.StatusId == (int)OfferStatus.Active || offer.StatusId == (int)OfferStatus.Paused)  &&
+                          (offer.StatusId == (int)BestBuyOfferStatus.Active || offer.StatusId == (int)BestBuyOfferStatus.Inactive)  &&
                           (offer.SubmittedOnUtc == null || product.UpdatedOnUtc > offer.SubmittedOnUtc)
                     orderby offer.Id
                     select offer;
@@ -26,13 +26,6 @@ public partial class BestBuyOfferService
     }
 
 
-    public async Task<BestBuyOffer?> GetOfferAsync(int accountId,  int productId, int combinationId)
-    {
-         return await _offerRepository.Table.FirstOrDefaultAsync(x =>
-            x.AccountId == accountId &&
-            x.ProductId == productId &&
-            x.CombinationId == combinationId);
-    }
     public async Task<BestBuyOffer?> GetOfferAsync(int accountId, string gtin)
     {
         if (string.IsNullOrWhiteSpace(gtin))

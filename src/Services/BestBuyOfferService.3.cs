@@ -68,34 +68,6 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                 .ToListAsync();
         }
 
-        /// <summary>
-        /// Obtener ofertas por IDs
-        /// </summary>
-        /// <param name="ids">IDs de ofertas</param>
-        /// <returns>Ofertas</returns>
-        public async Task<IList<BestBuyOffer>> GetOffersByIdsAsync(IList<int> ids)
-        {
-            if (ids == null || !ids.Any())
-                return new List<BestBuyOffer>();
-
-            var distinctIds = ids.Distinct().ToArray();
-            return await _offerRepository.Table
-                .Where(o => distinctIds.Contains(o.Id))
-                .ToListAsync();
-        }
-
-        /// <summary>
-        /// Obtener ofertas de un import
-        /// </summary>
-        /// <param name="accountId">ID del account</param>
-        /// <param name="importId">ID del import</param>
-        /// <returns>Ofertas del import</returns>
-        public async Task<IList<BestBuyOffer>> GetOffersByImportIdAsync(int accountId, long importId)
-        {
-            return await _offerRepository.Table
-                .Where(o => o.AccountId == accountId && o.ImportId == importId)
-                .ToListAsync();
-        }
         #endregion
     }
 }

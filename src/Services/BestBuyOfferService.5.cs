@@ -1,7 +1,5 @@
 using System.Linq;
 using MelveVo.Plugin.Marketplace.BestBuy.Domain;
-using MelveVo.Plugin.Marketplace.BestBuy.Dto;
-using MelveVo.Plugin.Marketplace.BestBuy.Enums;
 
 namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 
@@ -20,8 +18,8 @@ public partial class BestBuyOfferService
             .Where(o => o.AccountId == accountId
                 && o.ImportId == null
                 && o.ProductSku != null && o.ProductSku != string.Empty
-                && (o.StatusId == (int)BestBuyNopOfferStatus.New
-                    || (o.StatusId == (int)BestBuyNopOfferStatus.ExportError
+                && (o.StatusId == (int)BestBuyOfferStatus.Pending
+                    || (o.StatusId == (int)BestBuyOfferStatus.Error
                         && (o.NextAttemptOnUtc == null || o.NextAttemptOnUtc <= utcNow))))
             .OrderBy(o => o.Id)
             .Take(maxCount)
@@ -39,12 +37,12 @@ public partial class BestBuyOfferService
         return await _offerRepository.Table
             .Where(o => o.AccountId == accountId
                 && o.ImportId == null
-                && (((o.StatusId == (int)BestBuyNopOfferStatus.Export
-                        || o.StatusId == (int)BestBuyNopOfferStatus.Pause
-                        || o.StatusId == (int)BestBuyNopOfferStatus.StatusCheckError)
+                && (((o.StatusId == (int)BestBuyOfferStatus.Submitted
+                        || o.StatusId == (int)BestBuyOfferStatus.Inactive
+                        || o.StatusId == (int)BestBuyOfferStatus.Active)
                     && o.LastStatusCheckUtc == null)
-                    || ((o.StatusId == (int)BestBuyNopOfferStatus.Pause
-                        || o.StatusId == (int)BestBuyNopOfferStatus.StatusCheckError)
+                    || ((o.StatusId == (int)BestBuyOfferStatus.Inactive
+                        || o.StatusId == (int)BestBuyOfferStatus.Active)
                     && o.LastStatusCheckUtc < checkedBeforeUtc)))
             .OrderBy(o => o.LastStatusCheckUtc != null)
             .ThenBy(o => o.LastStatusCheckUtc)

@@ -1,10 +1,9 @@
 /*
  * Reads and writes BestBuy offer rows, each tied to one seller account and usually to a shop
  * product (and combination), and picks out the batches that background sync work needs. Most
- * queries filter on the account first, then on the Live or Queued status and on
- * NextCatalogCheckScheduledOnUtc. A null schedule marks an offer as changed and due now, and a set
- * date marks it as scheduled. Candidate queries cap their size with maxCount, and
- * GetPriceStockOffersAsync walks the whole set by identifier. No state is held beyond the injected
+ * queries filter on the account first, then on the offer status; the batch queries hand on to the
+ * pieces of this class that are written against the offer's own columns. Candidate queries cap
+ * their size with maxCount, and GetPriceStockOffersAsync walks the whole set by identifier. No state is held beyond the injected
  * repositories, so the methods can be called in any order.
  */
 using MelveVo.Plugin.Marketplace.BestBuy.Domain;
@@ -20,7 +19,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
     /// <summary>
     /// BestBuy offer service
     /// </summary>
-    public class BestBuyOfferService
+    public partial class BestBuyOfferService
     {
         #region Fields
 
@@ -106,37 +105,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<BestBuyOffer> GetOfferByGtinAsync(int accountId, string gtin)
         {
-            // Compares the stored GTIN to the argument exactly as given; nothing is trimmed or
-            // normalized first.
-            return await _offerRepository.Table
-                .FirstOrDefaultAsync(item => item.AccountId == accountId && item.GTIN == gtin);
-        }
-
-        /// <summary>
-        /// Gets the offer a BestBuy account holds for a specific offer (listing) reference
-        /// </summary>
-        /// <param name="accountId">Seller-account identifier</param>
-        /// <param name="reference">Offer (listing) reference</param>
-        /// <returns>A task that represents the asynchronous operation</returns>
-        public virtual async Task<BestBuyOffer> GetOfferByReferenceAsync(int accountId, string reference)
-        {
-            // Exact match on the stored reference within one account; the same reference under
-            // another account is not found.
-            return await _offerRepository.Table
-                .FirstOrDefaultAsync(item => item.AccountId == accountId && item.Reference == reference);
-        }
-
-        /// <summary>
-        /// Gets the offer a BestBuy account holds for a specific product SKU
-        /// </summary>
-        /// <param name="accountId">Seller-account identifier</param>
-        /// <param name="productSku">Product SKU</param>
-        /// <returns>A task that represents the asynchronous operation</returns>
-        public virtual async Task<BestBuyOffer> GetOfferByProductSkuAsync(int accountId, string productSku)
-        {
-            // Returns null when the account has no offer with this SKU.
-            return await _offerRepository.Table
-                .FirstOrDefaultAsync(item => item.AccountId == accountId && item.ProductSku == productSku);
+            return await GetOfferAsync(accountId, gtin);
         }
 
         /// <summary>
@@ -260,17 +229,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetOffersForCatalogCheckAsync(int accountId, DateTime utcNow, int maxCount)
         {
-            // Picks offers whose ProductId is null or positive (a stored 0 is skipped) and whose
-            // next check is unset or already due. Earliest schedule comes first; where null
-            // schedules fall in that order depends on the database. A maxCount of 0 returns
-            // nothing.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && (!item.ProductId.HasValue || item.ProductId.Value > 0)
-                    && (item.NextCatalogCheckScheduledOnUtc == null || item.NextCatalogCheckScheduledOnUtc <= utcNow))
-                .OrderBy(item => item.NextCatalogCheckScheduledOnUtc)
-                .Take(maxCount)
-                .ToListAsync();
+            return await GetOfferListPendingForCreateAsync(accountId, utcNow, maxCount);
         }
 
         /// <summary>
@@ -282,16 +241,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetOffersToUploadAsync(int accountId, DateTime utcNow, int maxCount)
         {
-            // Same due-date rule as the catalog check, limited to Live and Queued offers. For
-            // example, with utcNow 12:00, an offer scheduled for 11:30 is picked, one scheduled
-            // for 12:30 is not, and a Live offer with no schedule is picked.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && (item.StatusId == (int)BestBuyOfferStatus.Live || item.StatusId == (int)BestBuyOfferStatus.Queued)
-                    && (item.NextCatalogCheckScheduledOnUtc == null || item.NextCatalogCheckScheduledOnUtc <= utcNow))
-                .OrderBy(item => item.NextCatalogCheckScheduledOnUtc)
-                .Take(maxCount)
-                .ToListAsync();
+            return await GetExportOffersAsync(accountId, maxCount);
         }
 
         /// <summary>
@@ -302,16 +252,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetChangedOffersAsync(int accountId, int maxCount)
         {
-            // A null schedule is the changed marker, so this returns a subset of what
-            // GetOffersToUploadAsync would return at any time. Ordering by identifier handles
-            // older offers first.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && (item.StatusId == (int)BestBuyOfferStatus.Queued || item.StatusId == (int)BestBuyOfferStatus.Live)
-                    && (item.NextCatalogCheckScheduledOnUtc == null))
-                .OrderBy(item => item.Id)
-                .Take(maxCount)
-                .ToListAsync();
+            return await GetEligibleOffersAsync(accountId, maxCount);
         }
 
         /// <summary>
@@ -322,25 +263,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<long>> GetPendingImportIdsAsync(int accountId, int maxCount)
         {
-            // Takes distinct (ImportId, SentOnUtc) pairs, newest sends first, up to maxCount. If
-            // offers from one import carry different SentOnUtc values, that import yields one pair
-            // per value, so its identifier can occur more than once.
-            var imports = await _offerRepository.Table
-                .Where(item => item.AccountId == accountId && item.ImportId != null)
-                .Select(item => new { item.ImportId, item.SentOnUtc })
-                .Distinct()
-                .OrderByDescending(item => item.SentOnUtc)
-                .Take(maxCount)
-                .ToListAsync();
-
-            // Reorders the kept pairs oldest first in memory. For example, imports sent at 10:00,
-            // 11:00 and 12:00 with maxCount 2 keep the 12:00 and 11:00 pairs and return them as
-            // [11:00, 12:00].
-            return imports
-                .Where(import => import.ImportId.HasValue)
-                .OrderBy(import => import.SentOnUtc)
-                .Select(import => import.ImportId.Value)
-                .ToList();
+            return await GetLastImportIdsAsync(accountId, maxCount);
         }
 
         /// <summary>
@@ -366,18 +289,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetOffersToVerifyAsync(int accountId, DateTime checkedBeforeUtc, int maxCount)
         {
-            // This is the complement of GetChangedOffersAsync: only Live or Queued offers that do
-            // have a schedule set qualify, and only if they were never checked or were last
-            // checked at or before the boundary. Never-checked and longest-unchecked offers come
-            // first, subject to the database's null ordering.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && (item.StatusId == (int)BestBuyOfferStatus.Queued || item.StatusId == (int)BestBuyOfferStatus.Live))
-                .Where(item => (item.CheckedOnUtc == null || item.CheckedOnUtc <= checkedBeforeUtc)
-                    && (item.NextCatalogCheckScheduledOnUtc != null))
-                .OrderBy(item => item.CheckedOnUtc)
-                .Take(maxCount)
-                .ToListAsync();
+            return await GetOffersForStatusCheckAsync(accountId, checkedBeforeUtc, maxCount);
         }
 
         /// <summary>
@@ -387,13 +299,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetOffersOnBestBuyAsync(int accountId)
         {
-            // Loads every Live or Queued offer of the account with no count limit, in identifier
-            // order.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && (item.StatusId == (int)BestBuyOfferStatus.Live || item.StatusId == (int)BestBuyOfferStatus.Queued))
-                .OrderBy(item => item.Id)
-                .ToListAsync();
+            return await GetOfferListPendingForUpdateAsync(accountId);
         }
 
         /// <summary>
@@ -403,11 +309,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<bool> HasOffersOnBestBuyAsync(int accountId)
         {
-            // Stops at the first matching row, so it is cheaper than loading
-            // GetOffersOnBestBuyAsync to test for emptiness.
-            return await _offerRepository.Table
-                .AnyAsync(item => item.AccountId == accountId
-                    && (item.StatusId == (int)BestBuyOfferStatus.Live || item.StatusId == (int)BestBuyOfferStatus.Queued));
+            return await AnyPendingJobForAccountAsync(accountId);
         }
 
         /// <summary>
@@ -419,17 +321,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<BestBuyOffer>> GetPriceStockOffersAsync(int accountId, int afterId, int count)
         {
-            // Keyset paging: pass 0 first, then the last identifier of the previous page. With
-            // count 100, a first call returning ids 3 to 250 is followed by a call with afterId
-            // 250; an empty result ends the walk. Offers without a product are skipped, and rows
-            // inserted with lower identifiers during the walk are not revisited.
-            return await _offerRepository.Table
-                .Where(item => item.AccountId == accountId
-                    && item.ProductId != null
-                    && item.Id > afterId)
-                .OrderBy(item => item.Id)
-                .Take(count)
-                .ToListAsync();
+            return await GetNonInitializedOffersAsync(accountId, afterId, count);
         }
 
         /// <summary>
@@ -460,31 +352,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public virtual async Task<IList<int>> GetProductIdsToListAsync(BestBuyAccount account, int maxCount)
         {
-            // Reads account.Id directly, so a null account throws before any query.
-            var accountId = account.Id;
-
-            //exclude the products that already have an active offer
-            var offers = _offerRepository.Table.Where(item => item.AccountId == accountId
-                && (item.StatusId == (int)BestBuyOfferStatus.Live || item.StatusId == (int)BestBuyOfferStatus.Queued));
-
-            var combinations = _productAttributeCombinationRepository.Table;
-
-            // Keeps products that are not deleted and are published, have no attribute
-            // combinations at all, and have no blocking offer. All matches are loaded into memory,
-            // so the size of this query does not depend on maxCount.
-            var products = await (from p in _productRepository.Table
-                where p.Deleted == false && p.Published == true
-                //exclude products with attribute combinations
-                where combinations.All(pac => pac.ProductId != p.Id)
-                where !offers.Any(offer => offer.ProductId == p.Id)
-                select p).ToListAsync();
-
-            // When the account has LimitedStocks, a product needs stock above its reservations
-            // (stock 5 with 5 reserved gives 0 and is dropped); maxCount is applied after that
-            // filter, in the order the database returned the rows.
-            return account.LimitedStocks
-                ? products.Where(product => product.StockQuantity - product.ReservedQuantity > 0).Select(product => product.Id).Take(maxCount).ToList()
-                : products.Select(product => product.Id).Take(maxCount).ToList();
+            return await GetAssociatedProductIdsForAccountAsync(account, maxCount);
         }
 
         #endregion

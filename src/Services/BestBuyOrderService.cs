@@ -181,9 +181,9 @@ public class BestBuyOrderService
             .Where(x =>
                 x.AccountId == accountId &&
                 (
-                    x.ImportStatusId == (int)BestBuyImportStatus.ReviewRequired ||
+                    x.ImportStatusId == (int)BestBuyOrderImportStatus.Accepted ||
                     (
-                        x.ImportStatusId == (int)BestBuyImportStatus.Imported &&
+                        x.ImportStatusId == (int)BestBuyOrderImportStatus.Imported &&
                         (
                             x.ShipmentStatusId == (int)BestBuyShipmentStatus.Pending ||
                             x.ShipmentStatusId == (int)BestBuyShipmentStatus.Acknowledged ||

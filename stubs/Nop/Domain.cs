@@ -32,7 +32,6 @@ namespace Nop.Core.Domain.Catalog
         public DateTime? AvailableStartDateTimeUtc { get; set; }
         public DateTime? AvailableEndDateTimeUtc { get; set; }
         public int StockQuantity { get; set; }
-        public bool LimitedToStores { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public DateTime UpdatedOnUtc { get; set; }
     }
@@ -46,6 +45,13 @@ namespace Nop.Core.Domain.Catalog
         public string AttributesXml { get; set; }
         public decimal? OverriddenPrice { get; set; }
         public int StockQuantity { get; set; }
+    }
+
+    public class ProductAttributeValue : BaseEntity
+    {
+        public string Name { get; set; }
+        public decimal PriceAdjustment { get; set; }
+        public bool PriceAdjustmentUsePercentage { get; set; }
     }
 
     public class ProductCategory : BaseEntity
@@ -381,6 +387,16 @@ namespace Nop.Core.Domain.Stores
     {
         public string Name { get; set; }
         public string Url { get; set; }
+    }
+}
+
+namespace Nop.Core.Domain.Stores
+{
+    public class StoreMapping : BaseEntity
+    {
+        public int EntityId { get; set; }
+        public string EntityName { get; set; }
+        public int StoreId { get; set; }
     }
 }
 

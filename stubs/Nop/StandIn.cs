@@ -15,7 +15,10 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Extensions;
 using Nop.Data.Migrations;
+using Nop.Services.Catalog;
 using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Stores;
 
 namespace Nop.Web.Framework.Infrastructure
 {
@@ -34,6 +37,11 @@ namespace Nop.Web.Framework.Infrastructure
             services.AddSingleton<INopFileProvider>(new NopFileProvider(contentRoot));
             services.AddScoped<ISettingService, SettingService>();
             services.AddScoped<IStoreContext, StoreContext>();
+            services.AddScoped<IStoreService, StoreService>();
+            services.AddScoped<IStoreMappingService, StoreMappingService>();
+            services.AddScoped<IProductService, ProductService>();
+            services.AddScoped<IProductAttributeParser, ProductAttributeParser>();
+            services.AddScoped<ICurrencyService, CurrencyService>();
             services.AddScoped<IEventPublisher, EventPublisher>();
             services.AddHttpClient();
             foreach (var consumer in pluginAssemblies.SelectMany(a => a.GetTypes()).Where(t => !t.IsAbstract))
