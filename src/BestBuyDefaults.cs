@@ -14,6 +14,37 @@ public class BestBuyDefaults
 
     public static string ConfigurationRouteName => "Plugin.Marketplace.BestBuy.Configuration";
 
+    public static string ConfigurationRoutePath => "Admin/BestBuyMarketplace/Configure";
+
+    public static string AccountAdminRoutePath => "Admin/BestBuyAccount/List";
+
+    public static string OfferAdminRoutePath => "Admin/BestBuyOffer/List";
+
+    public static string LogsAdminRoutePath => "Admin/BestBuyLog/List";
+
+    public static string ControllerName => "BestBuyMarketplace";
+
+    public static string OptionAction => "Configure";
+
+    public static string ImportOrdersRunButton => "run-import";
+
+    public static string SendShipmentsRunButton => "run-shipments";
+
+    public static string UploadOffersRunButton => "run-offers";
+
+    public static string SyncPriceStockRunButton => "run-pricestock";
+
+    public static string AccountDisplayNameSeparator => " - ";
+
+    public static string AccountDisplayNameSuffix => string.Empty;
+
+    public static class AdminPermissionProvider
+    {
+        public static string ManageBestBuyAccounts => Nop.Services.Security.StandardPermission.Configuration.MANAGE_PLUGINS;
+
+        public static string ManageBestBuyOrders => Nop.Services.Security.StandardPermission.Configuration.MANAGE_PLUGINS;
+    }
+
     public static (string Name, string Type, int Seconds) ImportOrdersTask =>
         ($"{SystemName}.ImportOrders", "MelveVo.Plugin.Marketplace.BestBuy.Services.ImportOrdersTask", 600);
 
@@ -223,4 +254,9 @@ public class BestBuyDefaults
     public static string HideLogSearchBlock => "MelveVo.BestBuyMarketplace.HideLogSearchBlock";
     public static string HideProductBlock => "MelveVo.BestBuyMarketplace.HideProductBlock";
     public static string HideOrderBlock => "MelveVo.BestBuyMarketplace.HideOrderBlock";
+}
+
+public static class BestBuyPermissionDefaults
+{
+    public static string ManageOffers => Nop.Services.Security.StandardPermission.Configuration.MANAGE_PLUGINS;
 }

@@ -387,15 +387,15 @@ public partial class BestBuyHttpClient
         return await SendAsync<OfferList>(account, HttpMethod.Get, BestBuyDefaults.OffersPath, query);
     }
 
-    public virtual async Task<BestBuyResponse<OrderList>> GetOrdersAsync(BestBuyAccount account, DateTime? startUpdateUtc, IList<string> orderIds, int max, int offset)
+    public virtual async Task<BestBuyResponse<OrderList>> GetOrdersAsync(BestBuyAccount account, DateTime? startDate = null, IList<string> orderIds = null, int limit = 100, int offset = 0)
     {
         var query = new Dictionary<string, string>
         {
-            ["start_update_date"] = startUpdateUtc.HasValue ? FormatDate(startUpdateUtc.Value) : null,
+            ["start_update_date"] = startDate.HasValue ? FormatDate(startDate.Value) : null,
             ["order_ids"] = orderIds?.Any() == true ? string.Join(",", orderIds.Take(BestBuyDefaults.MaxOrderIdsPerQuery)) : null,
             ["order_tax_mode"] = BestBuyDefaults.OrderTaxModeExcluded,
             ["sort"] = BestBuyDefaults.OrdersSort,
-            ["max"] = Math.Clamp(max, 1, BestBuyDefaults.PageSize).ToString(CultureInfo.InvariantCulture),
+            ["max"] = Math.Clamp(limit, 1, BestBuyDefaults.PageSize).ToString(CultureInfo.InvariantCulture),
             ["offset"] = Math.Max(0, offset).ToString(CultureInfo.InvariantCulture)
         };
 

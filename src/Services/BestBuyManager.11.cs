@@ -151,7 +151,7 @@ public partial class BestBuyManager
                     $"Order {record.BestBuyOrderId} cannot be shipped after the Best Buy ship window ended: {response.Error}",
                     response.FormatDetails(),
                     orderId: order.Id,
-                    relatedOrderCode: record.BestBuyOrderId);
+                    sku: record.BestBuyOrderId);
                 return (false, null);
             }
 
@@ -165,7 +165,7 @@ public partial class BestBuyManager
                     ? response.FormatDetails()
                     : trackingResponse.FormatDetails() + Environment.NewLine + Environment.NewLine + response.FormatDetails(),
                 orderId: order.Id,
-                relatedOrderCode: record.BestBuyOrderId);
+                sku: record.BestBuyOrderId);
             return (false, response.Error);
         }
 
@@ -204,7 +204,7 @@ public partial class BestBuyManager
             $"Order {record.BestBuyOrderId} shipment confirmation completed using {carrier} tracking number {trackingNumber}.".Replace("Best Buy", "Best Buy"),
             trackingResponse.FormatDetails() + Environment.NewLine + Environment.NewLine + response.FormatDetails(),
             orderId: order.Id,
-            relatedOrderCode: record.BestBuyOrderId);
+            sku: record.BestBuyOrderId);
 
         return (true, null);
     }
@@ -247,7 +247,7 @@ public partial class BestBuyManager
                 $"Tracking number {trackingNumber} for Best Buy order {record.BestBuyOrderId} could not be sent: {response.Error}.",
                 response.FormatDetails(),
                 record.OrderId,
-                relatedOrderCode: record.BestBuyOrderId);
+                sku: record.BestBuyOrderId);
             return;
         }
 
@@ -262,6 +262,6 @@ public partial class BestBuyManager
             $"Tracking number {trackingNumber} for Best Buy order {record.BestBuyOrderId} was sent after shipment confirmation.",
             response.FormatDetails(),
             record.OrderId,
-            relatedOrderCode: record.BestBuyOrderId);
+            sku: record.BestBuyOrderId);
     }
 }

@@ -2,8 +2,8 @@ using System.Collections.Concurrent;
 using System.Data.Common;
 using MelveVo.Plugin.Marketplace.BestBuy.Api;
 using MelveVo.Plugin.Marketplace.BestBuy.Domain;
-using MelveVo.Plugin.Marketplace.BestBuy.Factories;
-using MelveVo.Plugin.Marketplace.BestBuy.Logging;
+using MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Factories;
+using MelveVo.Plugin.Marketplace.BestBuy.Logger;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -27,13 +27,13 @@ public partial class BestBuyManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim _refundLifecycleLock = new(1, 1);
-    private static readonly SemaphoreSlim _stockRunSemaphore = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> _rateLimitedAccounts = new();
-    private static readonly SemaphoreSlim _shipmentReconciliationLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, (DateTime LastScanUtc, DateTime LastWatermarkUtc, int HotScanCount, DateTime AggressiveUntilUtc)> _shipmentReconciliationState = new();
-    private static readonly SemaphoreSlim _shippingProviderLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, int> _shippingProviderMethodLookup = new();
+    private static readonly SemaphoreSlim acw = new(1, 1);
+    private static readonly SemaphoreSlim b = new(1, 1);
+    private static readonly ConcurrentDictionary<int, DateTime> c = new();
+    private static readonly SemaphoreSlim d = new(1, 1);
+    private static readonly ConcurrentDictionary<int, (DateTime LastScanUtc, DateTime LastWatermarkUtc, int HotScanCount, DateTime AggressiveUntilUtc)> e = new();
+    private static readonly SemaphoreSlim f = new(1, 1);
+    private static readonly ConcurrentDictionary<int, int> _priceStockCursors = new();
     private static readonly SemaphoreSlim _runSemaphore = new(1, 1);
 
     #endregion
@@ -106,7 +106,7 @@ public partial class BestBuyManager
                         {
                             result.Failed++;
                             await FailShipmentAsync(record, exception.Message);
-                            await _logService.LogAsync(account, BestBuyLogType.Shipment, BestBuyLogLevel.Error, $"Unable to upload shipment for {record.BestBuyOrderId}: {exception.Message}", exception.ToString(), record.OrderId, logOrderId: record.BestBuyOrderId);
+                            await _logService.LogAsync(account, BestBuyLogType.Shipment, BestBuyLogLevel.Error, $"Unable to upload shipment for {record.BestBuyOrderId}: {exception.Message}", exception.ToString(), record.OrderId, sku: record.BestBuyOrderId);
                         }
                     }
                 }
@@ -192,10 +192,10 @@ public partial class BestBuyManager
 
     #endregion
 
-    private static string ToBoolName(bool? value)
+    private static string FormatOptionalFlag(bool? value)
     {
         if (value == null)
-            return "All";
+            return NotAvailable;
 
         return value.Value ? "True" : "False";
     }
@@ -205,7 +205,7 @@ public partial class BestBuyManager
         return $"{other.ProductId}{(other.CombinationId > 0 ? $":{other.CombinationId}" : string.Empty)}";
     }
 
-    private async Task<(Product offerProduct, ProductAttributeCombination combination)> GetOrderProductAsync(BestBuyOffer offer)
+    private async Task<(Product offerProduct, ProductAttributeCombination combination)> ResolveLinkedProductAsync(BestBuyOffer offer)
     {
         if (offer == null || IsSkippedProductMarker(offer))
             return (null, null);
@@ -219,7 +219,7 @@ public partial class BestBuyManager
         return (offerProduct, combination);
     }
 
-    private async Task RemoveOrderAddressPiiAsync(int? addressId)
+    private async Task ClearAddressAsync(int? addressId)
     {
         var address = addressId > 0 ? await _addressService.GetAddressByIdAsync(addressId.Value) : null;
         if (address == null)

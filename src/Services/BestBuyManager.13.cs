@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
     public partial class BestBuyManager
     {
 
-        public async Task RunCatalogCheckAsync(BestBuyAccount account, IList<BestBuyOffer> offers = null, BestBuyRunResult result = null)
+        public async Task CheckCatalogAsync(BestBuyAccount account, IList<BestBuyOffer> offers = null, BestBuyRunResult result = null)
         {
             var settings = await LoadSettingsAsync();
             offers ??= await _offerService.GetOffersForCatalogCheckAsync(account.Id, DateTime.UtcNow, Math.Max(1, settings.OffersPerRun));
@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             foreach (var offer in offers.Where(offer => string.IsNullOrEmpty(offer.ProductSku)))
             {
                 if (IsSkippedProductMarker(offer))
-                    await SkipOfferAsync(account, offer, offer.LastError ?? "No related product.", incrementRun: false);
+                    await SkipOfferAsync(account, offer, offer.LastError ?? "No related product.", log: false);
                 else
                     offersToCheck.Add(offer);
             }
@@ -47,13 +47,13 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             foreach (var offerBatch in offersToCheck.Chunk(BestBuyDefaults.CatalogCheckBatchSize))
             {
                 var response = await _bestBuyHttpClient.GetProductsAsync(account,
-                    offerBatch.Select(offer => (ProductId: offer.ProductId.ToString(), IdType: productIdType)).ToList());
+                    offerBatch.Select(offer => (Type: productIdType, Value: offer.Gtin)).ToList());
 
                 if (!response.IsSuccess)
                 {
                     foreach (var offer in offerBatch)
                     {
-                        await FailOfferAsync(account, offer, $"BestBuy product request failed. {response.Error}", incrementRun: false);
+                        await FailOfferAsync(account, offer, $"BestBuy product request failed. {response.Error}", log: false);
                     }
 
                     if (result != null)
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                     if (bestBuyProduct == null)
                     {
                         notFoundOffers.Add($"{GetOfferText(offer)}; ProductId: {offer.ProductId}");
-                        await SkipOfferAsync(account, offer, $"BestBuy product not found by GTIN {offer.Gtin}.", incrementRun: false);
+                        await SkipOfferAsync(account, offer, $"BestBuy product not found by GTIN {offer.Gtin}.", log: false);
                         if (result != null)
                             result.Skipped++;
                         continue;

@@ -41,7 +41,7 @@ public partial class BestBuyManager
     /// <returns>
     /// A task that represents the asynchronous operation
     /// </returns>
-    public async Task<BestBuyOrder> ImportOrderAsync(ShopOrder info, BestBuyAccount account, BestBuyOrder record)
+    public async Task<BestBuyOrder> CreateOrderAsync(BestBuyAccount account, ShopOrder info, BestBuyOrder record)
     {
         var orderId = info.OrderId.Trim();
         var importLines = (info.OrderLines ?? [])
@@ -111,6 +111,9 @@ public partial class BestBuyManager
         //Marketplace exchange rate = marketplace per 1 primary currency unit
         var marketplaceExchangeRate = currency is null ? 1
             : currency.Rate / primaryCurrency.Rate;
+
+        //marketplace money in the primary store currency
+        Task<decimal> ConvertCurrencyAsync(decimal amount) => Task.FromResult(amount / marketplaceExchangeRate);
 
         var taxIncluded = string.Equals(info.OrderTaxMode, BestBuyDefaults.OrderTaxModeIncluded, StringComparison.InvariantCultureIgnoreCase);
 

@@ -17,9 +17,9 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 
 public partial class BestBuyManager
 {
-    public async Task<(Product SaleableProduct, ProductAttributeCombination Combination)> TryResolveSaleableProductForStorefrontAsync(
+    public async Task<(Product Product, ProductAttributeCombination Combination)> FindProductByGtinAsync(
         string gtin,
-        int? storeId)
+        int? storeId = null)
     {
         var normalizedGtin = BestBuyOfferBuilder.NormalizeGtin(gtin) ?? gtin?.Trim();
         if (string.IsNullOrEmpty(normalizedGtin))

@@ -7,7 +7,7 @@ using Nop.Services.Catalog;
 namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 public partial class BestBuyManager
 {
-    private async Task<(Product? product,ProductAttributeCombination? combination)> FindProductByKeyAsync(string key, BestBuyAccount account) 
+    private async Task<(Product? product,ProductAttributeCombination? combination)> FindProductByKeyAsync(BestBuyAccount account, string key) 
     {
         switch(account.ProductKey)
         {
@@ -54,7 +54,7 @@ public partial class BestBuyManager
         }
     }
 
-    private async Task<(Dictionary<int, Product> products, Dictionary<int, ProductAttributeCombination> combinations)> FindProductsByOffersAsync(IList<BestBuyOffer> offers)
+    private async Task<(Dictionary<int, Product> products, Dictionary<int, ProductAttributeCombination> combinations)> LoadOfferProductsAsync(IList<BestBuyOffer> offers)
     {
         var products = await _productService.GetProductsByIdsAsync(offers.Select(offer => offer.ProductId).Distinct().ToArray());
         var productsById = products.ToDictionary(product => product.Id);

@@ -9,7 +9,7 @@ public partial class BestBuyManager
 {
     #region Order Import
 
-    public async Task<bool> ImportOrderFromApiAsync(BestBuyAccount account, ShopOrder info, BestBuyOrder record, BestBuyRunResult result)
+    public async Task<bool> ProcessOrderAsync(BestBuyAccount account, ShopOrder info, BestBuyOrder record, BestBuyRunResult result)
     {
         if (string.IsNullOrWhiteSpace(info?.OrderId))
             return false;

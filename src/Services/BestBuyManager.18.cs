@@ -1,6 +1,6 @@
 using MelveVo.Plugin.Marketplace.BestBuy.Api;
 using MelveVo.Plugin.Marketplace.BestBuy.Domain;
-using MelveVo.Plugin.Marketplace.BestBuy.Factories;
+using MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Factories;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 
 public partial class BestBuyManager
 {
-    public async Task<(int ImportedCount, int UpdatedCount, int ErrorCount, int SkippedCount, string Error)> GetOffersOnBestBuyAsync(BestBuyAccount account)
+    public async Task<(int ImportedCount, int UpdatedCount, int ErrorCount, int SkippedCount, string Error)> RunCataloguePassAsync(BestBuyAccount account)
     {
         var importedCount = 0;
         var updatedCount = 0;
@@ -28,7 +28,7 @@ public partial class BestBuyManager
         for (var pageIndex = 0; pageIndex < BestBuyDefaults.MaxOfferPagesPerPass; pageIndex++)
         {
             var offset = pageIndex * BestBuyDefaults.OffersPageSize;
-            var response = await _bestBuyHttpClient.GetOffersAsync(account, size: BestBuyDefaults.OffersPageSize, offset: offset);
+            var response = await _bestBuyHttpClient.GetOffersAsync(account, max: BestBuyDefaults.OffersPageSize, offset: offset);
             if (!response.IsSuccess)
             {
                 error = response.Error;

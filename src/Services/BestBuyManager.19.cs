@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 
 public partial class BestBuyManager
 {
-    public async Task RunPriceStockUploadAsync(
+    public async Task SyncAccountPriceStockAsync(
         BestBuyAccount account, IList<BestBuyOffer> offers, int maxUpdates, bool force, BestBuyRunResult result)
     {
         var updates = new List<(BestBuyOffer Offer, OfferImportLine Line, bool PriceChanged, bool StockChanged)>();
@@ -96,7 +96,7 @@ public partial class BestBuyManager
                     result.Failed++;
                     await _logService.LogAsync(account, BestBuyLogType.PriceStock, BestBuyLogLevel.Error,
                         string.Concat("YZK2_", GetOfferText(offer), "YZK2y", ex.Message), ex.ToString(),
-                        productId: offer.ProductId, gtin: offer.Gtin);
+                        productId: offer.ProductId, sku: offer.Gtin);
                 }
             }
 
@@ -147,7 +147,7 @@ public partial class BestBuyManager
                 result.Succeeded += updates.Count;
                 await _logService.LogAsync(account, BestBuyLogType.PriceStock, BestBuyLogLevel.Information,
                     string.Format(CultureInfo.InvariantCulture, "Yajvz", updates.Count, importId, updates.Count(item => item.PriceChanged), updates.Count(item => item.StockChanged)),
-                    response.FormatDetails(), importId: importId.ToString(CultureInfo.InvariantCulture));
+                    response.FormatDetails(), sku: importId.ToString(CultureInfo.InvariantCulture));
             }
         }
     }

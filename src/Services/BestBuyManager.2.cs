@@ -120,7 +120,7 @@ public partial class BestBuyManager
             errors.Any() ? string.Join(Environment.NewLine, errors) : null);
     }
 
-    protected virtual async Task FailOfferAsync(BestBuyAccount account, BestBuyOffer offer, string error, string? details, bool log = true)
+    protected virtual async Task FailOfferAsync(BestBuyAccount account, BestBuyOffer offer, string error, string? details = null, bool log = true)
     {
         var settings = await LoadSettingsAsync();
         var maxAttempts = Math.Max(1, settings.MaxAttempts);

@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// </summary>
         /// <param name="account">Best Buy account</param>
         /// <returns>Connection info, error, and warning</returns>
-        public async Task<(BestBuyConnectionInfo ConnectionInfo, string Error, string Warning)> ConnectToAccountAsync(BestBuyAccount account)
+        public async Task<(BestBuyConnectionInfo ConnectionInfo, string Error, string Warning)> TestConnectionAsync(BestBuyAccount account)
         {
             ArgumentNullException.ThrowIfNull(account);
 
@@ -173,7 +173,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
 
             await _accountService.UpdateAccountAsync(account);
 
-            var offerListResponse = await _bestBuyHttpClient.GetOffersAsync(account, offerState: null, max: 1, offset: 0);
+            var offerListResponse = await _bestBuyHttpClient.GetOffersAsync(account, max: 1, offset: 0);
             var offerCount = 0;
             if (offerListResponse.IsSuccess)
             {

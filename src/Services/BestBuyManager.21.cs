@@ -28,7 +28,7 @@ public partial class BestBuyManager
     /// <param name="account">BestBuy account.</param>
     /// <param name="offers">Offers to process, or <c>null</c> to process per run limit.</param>
     /// <param name="result">Optional result tracking object.</param>
-    public virtual async Task RunOfferStatusUpdaterAsync(BestBuyAccount account, IList<BestBuyOffer> offers = null, BestBuyRunResult result = null)
+    public virtual async Task VerifyOffersAsync(BestBuyAccount account, IList<BestBuyOffer> offers = null, BestBuyRunResult result = null)
     {
         offers ??= await _offerService.GetOffersToVerifyAsync(account.Id, DateTime.UtcNow.Add(-BestBuyDefaults.StatusRefreshInterval),
             BestBuyDefaults.StatusRefreshPerRun);
@@ -57,7 +57,7 @@ public partial class BestBuyManager
                     continue;
                 }
 
-                var shopOffer = response.Data?.Offers?.FirstOrDefault(x => x.ExternalReference == offer.Reference);
+                var shopOffer = response.Data?.Offers?.FirstOrDefault(x => x.ShopSku == offer.Reference);
                 if (shopOffer != null)
                 {
                     var status = ApplyShopOffer(offer, shopOffer);

@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
 
             result.Succeeded += import.Count;
-            await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Information, $"{import.Count} offers submitted to Best Buy, import {importId}", response.FormatDetails(), importId: importId.ToString(CultureInfo.InvariantCulture));
+            await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Information, $"{import.Count} offers submitted to Best Buy, import {importId}", response.FormatDetails(), sku: importId.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                     await _offerService.UpdateOfferAsync(offer);
 
                     if (force)
-                        await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Warning, $"Offer {GetOfferText(offer)} is not eligible for Best Buy ({reason}); it stays on the marketplace", product: offer.ProductId, gtin: offer.Gtin);
+                        await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Warning, $"Offer {GetOfferText(offer)} is not eligible for Best Buy ({reason}); it stays on the marketplace", productId: offer.ProductId, sku: offer.Gtin);
                 }
                 else
                     await SkipOfferAsync(account, offer, reason, true);
@@ -232,7 +232,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                     }
                     catch (Exception exc)
                     {
-                        await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Error, $"Error while processing Marketplace offer import {importId}: {exc.Message}", exc.ToString(), importId: importId.ToString(CultureInfo.InvariantCulture));
+                        await _logService.LogAsync(account, BestBuyLogType.Upload, BestBuyLogLevel.Error, $"Error while processing Marketplace offer import {importId}: {exc.Message}", exc.ToString(), sku: importId.ToString(CultureInfo.InvariantCulture));
                     }
                 }
             }

@@ -181,7 +181,7 @@ public partial class BestBuyManager
     /// One catalogue pass for the account, after reading the pending import
     /// results. Refused while another run holds the lock.
     /// </summary>
-    public virtual async Task<(int Offers, int Skipped, int Imported, int Pending, string Error)> CataloguePassAsync(int accountId)
+    public virtual async Task<(int ImportedCount, int UpdatedCount, int ErrorCount, int SkippedCount, string Error)> CataloguePassAsync(int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
 
@@ -276,7 +276,7 @@ public partial class BestBuyManager
     /// Returns the shop customer for the given e-mail address, creating a
     /// registered customer in the Best Buy role when there is none.
     /// </summary>
-    protected virtual async Task<Customer> GetOrCreateCustomerAsync(string email, int storeId, string firstName, string lastName)
+    protected virtual async Task<Customer> GetOrCreateCustomerAsync(string email, int storeId, string firstName = null, string lastName = null)
     {
         email = email.Trim();
 

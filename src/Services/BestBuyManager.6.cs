@@ -189,8 +189,8 @@ public partial class BestBuyManager
     }
 
     protected virtual async Task<BestBuyOrder> SaveOrderRecordAsync(BestBuyAccount account, BestBuyOrder record,
-        ShopOrder info, BestBuyOrderImportStatus importStatus, int orderId, BestBuyShipmentStatus shipmentStatus,
-        string error)
+        ShopOrder info, BestBuyOrderImportStatus importStatus, int orderId = 0, BestBuyShipmentStatus shipmentStatus = BestBuyShipmentStatus.NotRequired,
+        string lastError = null)
     {
         var now = DateTime.UtcNow;
         var isNew = record == null;
@@ -206,7 +206,7 @@ public partial class BestBuyManager
         record.OrderId = orderId;
         record.ImportStatus = importStatus;
         record.ShipmentStatus = shipmentStatus;
-        record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
+        record.LastError = CommonHelper.EnsureMaximumLength(lastError, 4000);
         record.UpdatedOnUtc = now;
 
         if (isNew)

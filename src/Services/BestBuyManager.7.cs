@@ -105,7 +105,7 @@ public partial class BestBuyManager
             : null;
     }
 
-    protected virtual async Task<(BestBuyOrder Record, bool NotImported)> AcceptOrderAsync(BestBuyAccount account, ShopOrder info, BestBuyOrder record)
+    protected virtual async Task<(BestBuyOrder Order, bool Failed)> AcceptOrderAsync(BestBuyAccount account, ShopOrder info, BestBuyOrder record)
     {
         var orderId = info.OrderId.Trim();
         var waitingLines = (info.OrderLines ?? new List<OrderLine>())
@@ -139,10 +139,10 @@ public partial class BestBuyManager
         {
             await _logService.LogAsync(account, BestBuyLogType.Acceptance, BestBuyLogLevel.Warning,
                 $"Order {orderId} partial acceptance is disabled; retrying with all lines accepted and storing refusal reasons in NopCommerce. Reasons: {string.Join(" | ", reasons)}",
-                details, orderId: orderId);
+                details, sku: orderId);
 
             foreach (var line in request.OrderLines)
-                line.Accepted = false;
+                line.Accepted = true;
 
             response = await _bestBuyHttpClient.AcceptOrderAsync(account, orderId, request);
             details = response.FormatDetails();
@@ -160,7 +160,7 @@ public partial class BestBuyManager
                 await SaveOrderLinesAsync(record, info);
                 await _logService.LogAsync(account, BestBuyLogType.Acceptance, BestBuyLogLevel.Warning,
                     $"Order {orderId} was not imported by NopCommerce because Mirakl rejected acceptance with a state that is no longer actionable. Mirakl error: {response.Error}",
-                    details, orderId: orderId);
+                    details, sku: orderId);
 
                 return (record, false);
             }
@@ -169,7 +169,7 @@ public partial class BestBuyManager
             record = await SaveOrderRecordAsync(account, record, info, BestBuyOrderImportStatus.Failed,
                 record?.OrderId ?? 0, BestBuyShipmentStatus.NotRequired, error);
             await _logService.LogAsync(account, BestBuyLogType.Acceptance, BestBuyLogLevel.Error,
-                $"Failed to accept order {orderId}. {error}", details, orderId: orderId);
+                $"Failed to accept order {orderId}. {error}", details, sku: orderId);
 
             return (record, true);
         }
@@ -180,7 +180,7 @@ public partial class BestBuyManager
         record = await SaveOrderRecordAsync(account, record, info,
             acceptedCount == 0 ? BestBuyOrderImportStatus.Cancelled : BestBuyOrderImportStatus.Imported,
             shipmentStatus: BestBuyShipmentStatus.NotRequired,
-            errorMessage: acceptedCount == 0 ? $"Every order line was refused. Causes: {reasonText}" : null);
+            lastError: acceptedCount == 0 ? $"Every order line was refused. Causes: {reasonText}" : null);
         record.AcceptedOnUtc = DateTime.UtcNow;
         await _bestBuyOrderService.UpdateAsync(record);
 
@@ -198,7 +198,7 @@ public partial class BestBuyManager
         await _logService.LogAsync(account, BestBuyLogType.Acceptance,
             refused > 0 ? BestBuyLogLevel.Warning : BestBuyLogLevel.Information,
             $"Order {orderId} was accepted in MCI. Imported lines: {acceptedCount}; refused lines: {refused}.{(string.IsNullOrEmpty(reasonText) ? string.Empty : $" Causes: {reasonText}.")}",
-            details, orderId: orderId);
+            details, sku: orderId);
 
         return (record, false);
     }

@@ -269,7 +269,7 @@ public partial class BestBuyManager
             await AddOrderNoteAsync(order.Id, $"BestBuy order {record.BestBuyOrderId} remains open in BestBuy. Cancel it in your BestBuy account if it is no longer required.");
 
             await _logService.LogAsync(account, BestBuyLogType.Cancellation, BestBuyLogLevel.Warning,
-                $"Order {order.CustomOrderNumber} was cancelled in nopCommerce. BestBuy order {record.BestBuyOrderId} was not automatically cancelled.", orderId: order.Id, bestBuyOrderId: record.BestBuyOrderId);
+                $"Order {order.CustomOrderNumber} was cancelled in nopCommerce. BestBuy order {record.BestBuyOrderId} was not automatically cancelled.", orderId: order.Id, sku: record.BestBuyOrderId);
 
             return;
         }

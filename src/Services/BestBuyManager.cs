@@ -54,6 +54,7 @@ public partial class BestBuyManager
     protected readonly IEventPublisher _eventPublisher;
     protected readonly IGenericAttributeService _genericAttributeService;
     protected readonly ILanguageService _languageService;
+    protected readonly ILocalizationService _localizationService;
     protected readonly ILogger _logger;
     protected readonly IOrderProcessingService _orderProcessingService;
     protected readonly IOrderService _orderService;
@@ -93,6 +94,7 @@ public partial class BestBuyManager
         IEventPublisher eventPublisher,
         IGenericAttributeService genericAttributeService,
         ILanguageService languageService,
+        ILocalizationService localizationService,
         ILogger logger,
         IOrderProcessingService orderProcessingService,
         IOrderService orderService,
@@ -128,6 +130,7 @@ public partial class BestBuyManager
         _eventPublisher = eventPublisher;
         _genericAttributeService = genericAttributeService;
         _languageService = languageService;
+        _localizationService = localizationService;
         _logger = logger;
         _orderProcessingService = orderProcessingService;
         _orderService = orderService;
@@ -272,8 +275,8 @@ public partial class BestBuyManager
         await _logService.DeleteOlderThanAsync(DateTime.UtcNow.AddDays(-settings.LogRetentionDays));
     }
 
-    [GeneratedRegex("^(?<key>.+)-(?<combination>[0-9]+)$")]
-    private static partial Regex OfferPidRegex();
+    [GeneratedRegex("^(?<baseKey>.+)-(?<combinationId>[0-9]+)$")]
+    private static partial Regex ReferenceSuffixRegex();
 
     protected virtual async Task<string> GetIneligibilityReasonAsync(BestBuyAccount account, Product product)
     {
@@ -294,6 +297,27 @@ public partial class BestBuyManager
 
         return null;
     }
+
+    /// <summary>
+    /// Gets a value indicating whether the product can be sold on the storefront (of the store, when one is given)
+    /// </summary>
+    protected virtual async Task<bool> IsStorefrontAvailableAsync(Product product, int? storeId)
+    {
+        if (product == null || product.Deleted || !product.Published || !product.VisibleIndividually)
+            return false;
+
+        return !(storeId > 0) || await _storeMappingService.AuthorizeAsync(product, storeId.Value);
+    }
+
+    /// <summary>
+    /// Gets a value indicating whether the order line is not imported as an order item
+    /// </summary>
+    protected static bool IsSundryLineItemType(Api.OrderLine line)
+    {
+        return line != null && !(IsImportedLineState(line.OrderLineState) && (line.Quantity ?? 0) > 0);
+    }
+
+    private const string NotAvailable = "n/a";
 
     protected static string GetOfferText(BestBuyOffer offer)
     {

@@ -191,6 +191,7 @@ namespace Nop.Core.Domain.Directory
     {
         public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
+        public string ThreeLetterIsoCode { get; set; }
     }
 
     public class StateProvince : BaseEntity
@@ -413,6 +414,17 @@ namespace Nop.Core.Domain.ScheduleTasks
         public DateTime? LastStartUtc { get; set; }
         public DateTime? LastEndUtc { get; set; }
         public DateTime? LastSuccessUtc { get; set; }
+    }
+}
+
+namespace Nop.Core.Domain.Logging
+{
+    public class Log : BaseEntity
+    {
+        public int LogLevelId { get; set; }
+        public string ShortMessage { get; set; }
+        public string FullMessage { get; set; }
+        public DateTime CreatedOnUtc { get; set; }
     }
 }
 
