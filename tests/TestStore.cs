@@ -16,13 +16,13 @@ public sealed class TestStore : IDisposable
     {
         Folder = Directory.CreateTempSubdirectory("bestbuy-tests").FullName;
         var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             // a loopback port where no licence server listens
             [TestDataPlugin.LicenseServerUrlKey] = "http://127.0.0.1:9"
-        }).Build());
-        services.AddScoped<TestDataPlugin>(); // until the plug-in's NopStartup is in the build
-        Data = services.AddNopStandIn(Path.Combine(Folder, "nop.db"), Folder, typeof(BestBuyDefaults).Assembly);
+        }).Build();
+        services.AddSingleton<IConfiguration>(configuration);
+        Data = services.AddNopStandIn(configuration, Path.Combine(Folder, "nop.db"), Folder, typeof(BestBuyDefaults).Assembly);
         Data.MigrateUp(typeof(BestBuyDefaults).Assembly);
         Services = services.BuildServiceProvider();
         EngineContext.Current.ServiceProvider = Services;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Infrastructure;
+using MelveVo.Plugin.Marketplace.BestBuy.Infrastructure;
 using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Security;

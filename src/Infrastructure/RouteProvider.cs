@@ -22,7 +22,7 @@ public class RouteProvider : IRouteProvider
         //Configuration
         endpointRouteBuilder.MapControllerRoute(BestBuyDefaults.ConfigurationRouteName,
              $"{BestBuyDefaults.ConfigurationRoutePath}",
-             new { controller = "Configuration", action = "Configure", area = AreaNames.ADMIN }
+             new { controller = "BestBuyMarketplace", action = "Configure", area = AreaNames.ADMIN }
         );
     }
 

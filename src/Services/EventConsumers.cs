@@ -143,7 +143,7 @@ public class EventConsumers :
                     $"{group.Count()} active Best Buy offer(s) removed from local database " +
                     $"and marked as Deleted. No API call made.",
                     productId: product.Id,
-                    gtin: group.First().Gtin);
+                    sku: group.First().Gtin);
             }
 
             return;

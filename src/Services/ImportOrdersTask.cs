@@ -45,7 +45,7 @@ public class ImportOrdersTask : IScheduleTask
      
         try
         {
-            await _bestBuyManager.ImportOrdersAsync(forceUpdate:false);
+            await _bestBuyManager.ImportOrdersAsync();
         }
         catch (Exception ex)
         {

@@ -45,7 +45,7 @@ public class SendShipmentsTask : IScheduleTask
      
         try
         {
-            await _bestBuyManager.SendShipmentsAsync(forceUpdate:false);
+            await _bestBuyManager.SendShipmentsAsync();
         }
         catch (Exception ex)
         {

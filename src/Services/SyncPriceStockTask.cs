@@ -45,7 +45,7 @@ public class SyncPriceStockTask : IScheduleTask
      
         try
         {
-            await _bestBuyManager.SyncPriceStockAsync(forceUpdate:false);
+            await _bestBuyManager.SyncPriceStockAsync();
         }
         catch (Exception ex)
         {

@@ -45,7 +45,7 @@ public class UploadOffersTask : IScheduleTask
 
         try
         {
-            await _bestBuyManager.UploadOffersAsync(forceUpdate: false);
+            await _bestBuyManager.UploadOffersAsync();
         }
         catch (Exception ex)
         {

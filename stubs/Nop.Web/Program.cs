@@ -1,10 +1,13 @@
-// The example host: builds the service container over the stand-in store, creates the tables,
-// seeds the store once and runs the plug-in's migration.
+// The example host: nopCommerce's part and no more. It builds the container over the stand-in store, loads the
+// plug-in (its startup, controllers, view components, consumers, schedule tasks and routes), creates the tables,
+// seeds the store once, installs the plug-in once, runs due schedule tasks and serves the few host pages the
+// plug-in hooks into.
 using MelveVo.Plugin.Marketplace.BestBuy;
-using Nop.Core.Events;
-using Nop.Data;
-using Nop.Web.Areas.Admin.Models.Common;
+using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
+using Nop.Core.Infrastructure;
+using Nop.Web;
 using Nop.Web.Framework.Infrastructure;
+using Nop.Web.Framework.Mvc.Routing;
 
 var builder = WebApplication.CreateBuilder(args);
 var contentRoot = builder.Environment.ContentRootPath;
@@ -13,21 +16,23 @@ Directory.CreateDirectory(Path.GetDirectoryName(databasePath));
 Directory.CreateDirectory(Path.Combine(contentRoot, "Plugins", "Logs"));
 
 var pluginAssembly = typeof(BestBuyDefaults).Assembly;
-var data = builder.Services.AddNopStandIn(databasePath, contentRoot, pluginAssembly);
-data.MigrateUp(pluginAssembly);
-builder.Services.AddScoped<TestDataPlugin>(); // until the plug-in's NopStartup is in the build
+var data = builder.Services.AddNopStandIn(builder.Configuration, databasePath, contentRoot, pluginAssembly);
+builder.Services.AddControllersWithViews().AddApplicationPart(pluginAssembly).AddRazorRuntimeCompilation();
+// the plug-in's views are found under ~/Plugins/<folder>/, as its controllers name them
+builder.Services.Configure<MvcRazorRuntimeCompilationOptions>(options => options.FileProviders.Add(
+    new PluginViewFileProvider($"/Plugins/{pluginAssembly.GetName().Name}", builder.Configuration["PluginSourcePath"] ?? Path.Combine(contentRoot, "..", "..", "src"))));
+builder.Services.AddHostedService<ScheduleTaskRunner>();
 
 var app = builder.Build();
-Nop.Core.Infrastructure.EngineContext.Current.ServiceProvider = app.Services;
+EngineContext.Current.ServiceProvider = app.Services;
 await NopStandIn.SeedStoreAsync(app.Services);
+foreach (var pluginType in PluginInstaller.GetPluginTypes(data))
+    await PluginInstaller.InstallAsync(app.Services, pluginType, BestBuyDefaults.SystemName);
 
-app.MapGet("/", () => Results.Text($"Example store with the {BestBuyDefaults.SystemName} plug-in; database: {databasePath}"));
-// nopCommerce's system warnings page: the warnings that the consumers of SystemWarningCreatedEvent add
-app.MapGet("/Admin/Common/Warnings", async (IEventPublisher eventPublisher) =>
-{
-    var warnings = new SystemWarningCreatedEvent();
-    await eventPublisher.PublishAsync(warnings);
-    return Results.Content("<h1>System warnings</h1><ul>" + string.Concat(warnings.SystemWarnings.Select(w =>
-        $"<li>{w.Level}: {(w.DontEncode ? w.Text : System.Net.WebUtility.HtmlEncode(w.Text))}</li>")) + "</ul>", "text/html");
-});
+app.UseStaticFiles();
+app.UseRouting();
+foreach (var routeProvider in app.Services.GetServices<IRouteProvider>().OrderByDescending(r => r.Priority))
+    routeProvider.RegisterRoutes(app);
+app.MapControllerRoute("admin", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
+app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
 app.Run();

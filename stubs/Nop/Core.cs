@@ -92,7 +92,9 @@ namespace Nop.Core.Infrastructure
     {
         public IServiceProvider ServiceProvider { get; set; }
 
-        public T Resolve<T>() => ServiceProvider.GetRequiredService<T>();
+        /// <summary>Resolves from the current request's scope, else from the root container.</summary>
+        public T Resolve<T>() =>
+            (ServiceProvider.GetService<Microsoft.AspNetCore.Http.IHttpContextAccessor>()?.HttpContext?.RequestServices ?? ServiceProvider).GetRequiredService<T>();
     }
 
     public static class EngineContext

@@ -15,7 +15,21 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Extensions;
 using Nop.Data.Migrations;
+using Microsoft.Extensions.Configuration;
 using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Helpers;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.ScheduleTasks;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Core.Caching;
+using Nop.Web.Framework.Mvc.Routing;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Stores;
@@ -25,8 +39,8 @@ namespace Nop.Web.Framework.Infrastructure
     public static class NopStandIn
     {
         /// <summary>Registers the store's services over the SQLite file and creates the store's tables.</summary>
-        public static NopDataSettings AddNopStandIn(this IServiceCollection services, string databasePath, string contentRoot,
-            params Assembly[] pluginAssemblies)
+        public static NopDataSettings AddNopStandIn(this IServiceCollection services, IConfiguration configuration, string databasePath,
+            string contentRoot, params Assembly[] pluginAssemblies)
         {
             var data = new NopDataSettings($"Data Source={databasePath}", pluginAssemblies);
             NopDataSettings.Current = data;
@@ -44,13 +58,46 @@ namespace Nop.Web.Framework.Infrastructure
             services.AddScoped<ICurrencyService, CurrencyService>();
             services.AddScoped<IEventPublisher, EventPublisher>();
             services.AddHttpClient();
-            foreach (var consumer in pluginAssemblies.SelectMany(a => a.GetTypes()).Where(t => !t.IsAbstract))
-                foreach (var type in consumer.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
-                    services.AddScoped(type, consumer);
+            services.AddHttpContextAccessor();
+            services.AddScoped<IAddressService, AddressService>();
+            services.AddScoped<IGenericAttributeService, GenericAttributeService>();
+            services.AddScoped<ICustomerService, CustomerService>();
+            services.AddScoped<ICountryService, CountryService>();
+            services.AddScoped<IStateProvinceService, StateProvinceService>();
+            services.AddScoped<ILocalizationService, LocalizationService>();
+            services.AddScoped<ILanguageService, LanguageService>();
+            services.AddScoped<ILogger, DefaultLogger>();
+            services.AddScoped<IOrderService, OrderService>();
+            services.AddScoped<IOrderProcessingService, OrderProcessingService>();
+            services.AddScoped<ICustomNumberFormatter, CustomNumberFormatter>();
+            services.AddScoped<IShipmentService, ShipmentService>();
+            services.AddScoped<IPermissionService, PermissionService>();
+            services.AddScoped<IEncryptionService, EncryptionService>();
+            services.AddScoped<IDateTimeHelper, DateTimeHelper>();
+            services.AddScoped<INotificationService, NotificationService>();
+            services.AddScoped<IWorkContext, WorkContext>();
+            services.AddScoped<IStaticCacheManager, StaticCacheManager>();
+            services.AddScoped<INopUrlHelper, NopUrlHelper>();
+            services.AddScoped<IPluginService, PluginService>();
+            services.AddScoped<IScheduleTaskService, ScheduleTaskService>();
+            services.AddScoped<IProductAttributeService, ProductAttributeService>();
+            services.AddScoped<IProductAttributeFormatter, ProductAttributeFormatter>();
+
+            //the plug-ins: their startups, plug-in classes, schedule tasks, route providers and event consumers
+            var pluginTypes = pluginAssemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract).ToList();
+            foreach (var startup in pluginTypes.Where(typeof(INopStartup).IsAssignableFrom).Select(t => (INopStartup)Activator.CreateInstance(t)).OrderBy(s => s.Order))
+                startup.ConfigureServices(services, configuration);
+            foreach (var type in pluginTypes.Where(t => typeof(IPlugin).IsAssignableFrom(t) || typeof(IScheduleTask).IsAssignableFrom(t)))
+                services.AddScoped(type);
+            foreach (var type in pluginTypes.Where(typeof(IRouteProvider).IsAssignableFrom))
+                services.AddSingleton(typeof(IRouteProvider), type);
             foreach (var settings in typeof(BaseEntity).Assembly.GetTypes().Where(t => typeof(ISettings).IsAssignableFrom(t) && !t.IsInterface))
                 services.AddScoped(settings, provider => typeof(ISettingService).GetMethod(nameof(ISettingService.LoadSettingAsync))
                     .MakeGenericMethod(settings).Invoke(provider.GetRequiredService<ISettingService>(), [0]) is Task task
                     ? ((dynamic)task).GetAwaiter().GetResult() : null);
+            foreach (var consumer in pluginTypes)
+                foreach (var type in consumer.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                    services.AddScoped(type, consumer);
             return data;
         }
 
@@ -89,6 +136,35 @@ namespace Nop.Web.Framework.Infrastructure
             await provider.GetRequiredService<IRepository<CustomerCustomerRoleMapping>>()
                 .InsertAsync(new CustomerCustomerRoleMapping { CustomerId = admin.Id, CustomerRoleId = 1 });
             await provider.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = primary.Id });
+        }
+    }
+
+    /// <summary>What nopCommerce's plug-in list does: installs a plug-in (migration, InstallAsync) and uninstalls it (UninstallAsync, the migration's Down).</summary>
+    public static class PluginInstaller
+    {
+        public static IEnumerable<Type> GetPluginTypes(NopDataSettings data) =>
+            data.Assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract && typeof(IPlugin).IsAssignableFrom(t));
+
+        public static async Task InstallAsync(IServiceProvider services, Type pluginType, string systemName)
+        {
+            using var scope = services.CreateScope();
+            var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
+            if ((await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName)).Installed)
+                return;
+            scope.ServiceProvider.GetRequiredService<NopDataSettings>().MigrateUp(pluginType.Assembly);
+            await ((IPlugin)scope.ServiceProvider.GetRequiredService(pluginType)).InstallAsync();
+            await pluginService.SetInstalledAsync(systemName, true);
+        }
+
+        public static async Task UninstallAsync(IServiceProvider services, Type pluginType, string systemName)
+        {
+            using var scope = services.CreateScope();
+            var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
+            if (!(await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName)).Installed)
+                return;
+            await ((IPlugin)scope.ServiceProvider.GetRequiredService(pluginType)).UninstallAsync();
+            scope.ServiceProvider.GetRequiredService<NopDataSettings>().MigrateDown(pluginType.Assembly);
+            await pluginService.SetInstalledAsync(systemName, false);
         }
     }
 

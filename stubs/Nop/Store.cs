@@ -241,7 +241,7 @@ namespace Nop.Services.Localization
     {
         Task<string> GetResourceAsync(string resourceKey);
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
+        Task DeleteLocaleResourcesAsync(IList<string> resourceNames);
     }
 
     /// <summary>Resources are rows of the store's one language, looked up without regard to case; a missing one shows its key.</summary>
@@ -279,10 +279,10 @@ namespace Nop.Services.Localization
             }
         }
 
-        public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
+        public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames)
         {
-            var prefix = resourceNamePrefix.ToLowerInvariant();
-            await _resourceRepository.DeleteAsync(r => r.ResourceName.StartsWith(prefix));
+            var names = resourceNames.Select(name => name.ToLowerInvariant()).ToList();
+            await _resourceRepository.DeleteAsync(r => names.Contains(r.ResourceName));
         }
     }
 

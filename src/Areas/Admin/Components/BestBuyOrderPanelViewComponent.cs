@@ -157,7 +157,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Components
                 await _workContext.GetCurrentCustomerAsync(),
                 BestBuyDefaults.HideOrderBlock);
 
-            return View("~/Plugins/MelveVo.Marketplace.BestBuy/Areas/Admin/Views/Components/OrderPanel.cshtml", model);
+            return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/Components/OrderPanel.cshtml", model);
         }
 
         #endregion

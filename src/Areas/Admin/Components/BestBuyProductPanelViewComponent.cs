@@ -104,6 +104,6 @@ public class BestBuyProductPanelViewComponent : NopViewComponent
             model.Accounts.Add(accountModel);
         }
         ViewBag.HideProductBlock = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), BestBuyDefaults.HideProductBlock);
-        return View("~/Plugins/MelveVo.Marketplace.BestBuy/Areas/Admin/Views/Components/ProductPanel.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/Components/ProductPanel.cshtml", model);
     }
 }

@@ -107,7 +107,7 @@ public class BestBuyLogController : BaseAdminController
 
         await PrepareSearchModelAsync(model);
 
-        return View("~/Plugins/MelveVo.Marketplace.BestBuy/Areas/Admin/Views/List.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/List.cshtml", model);
     }
 
     [HttpPost]
@@ -197,7 +197,7 @@ public class BestBuyLogController : BaseAdminController
             CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc)
         };
 
-        return View("~/Plugins/MelveVo.Marketplace.BestBuy/Areas/Admin/Views/View.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/View.cshtml", model);
     }
 
     /// <summary>

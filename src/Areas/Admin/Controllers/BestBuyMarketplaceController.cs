@@ -9,6 +9,7 @@ using Nop.Core.Caching;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Security;
+using Nop.Services.Security;
 using Nop.Services;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -175,7 +176,7 @@ public class BestBuyMarketplaceController : BaseAdminController
         model.HideTasksBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, BestBuyDefaults.HideTasksBlock);
         model.HideLicenseBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, BestBuyDefaults.HideLicenseBlock);
         await NotifyAboutLicenceAsync();
-        return View("~/Plugins/MelveVo.MarketPlace.BestBuy/Areas/Admin/View/Configure.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/View/Configure.cshtml", model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]

@@ -54,7 +54,7 @@ public class BestBuyOrderController : BaseAdminController
         model.SetGridPageSize();
         
         model.AvailableAccounts.Add(new SelectListItem(allText, "0"));
-        foreach (var account in await _accountService.GetAllAccountsAsync(includeTest: false))
+        foreach (var account in await _accountService.GetAllAccountsAsync(activeOnly: false))
             model.AvailableAccounts.Add(new SelectListItem(BestBuyModelFactory.GetAccountDisplayName(account), account.Id.ToString()));
         
         model.AvailableImportStatuses = (await BestBuyOrderImportStatus.Imported
@@ -68,7 +68,7 @@ public class BestBuyOrderController : BaseAdminController
             .Select(item => new SelectListItem(item.Text, item.Value)).ToList();
         model.AvailableShipmentStatuses.Insert(0, new SelectListItem(allText, "0"));
         
-        return View("~/Plugins/Marketplace.BestBuy/Areas/Admin/Views/Order/List.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/Order/List.cshtml", model);
     }
 
     [HttpPost]
@@ -91,7 +91,7 @@ public class BestBuyOrderController : BaseAdminController
             pageIndex: searchModel.Page - 1,
             pageSize: searchModel.PageSize);
 
-        var accounts = (await _accountService.GetAllAccountsAsync(includeTest: false))
+        var accounts = (await _accountService.GetAllAccountsAsync(activeOnly: false))
             .ToDictionary(account => account.Id);
 
         var stores = (await _storeService.GetAllStoresAsync()).ToDictionary(store => store.Id, store => store.Name);
