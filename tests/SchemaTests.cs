@@ -10,7 +10,7 @@ public class SchemaTests
     public void Migration_creates_the_plugin_tables_and_indexes_once()
     {
         using var store = new TestStore();
-        store.Data.MigrateUp(typeof(SchemaMigration).Assembly);
+        store.Data.MigrateUp(typeof(SchemaMigration).Assembly); // a second run changes nothing
 
         using var connection = store.Data.OpenConnection();
         var names = connection.Query<string>("SELECT name FROM sqlite_master WHERE name LIKE '%ZENDATRA_BestBuyMarketplace_%'").ToList();

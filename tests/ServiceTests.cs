@@ -37,7 +37,7 @@ public class ServiceTests
         await store.InsertAsync(active);
         var submitted = await store.InsertAsync(Offer(product.Id, BestBuyOfferStatus.Submitted));
         var importing = await store.InsertAsync(Offer(product.Id, BestBuyOfferStatus.Inactive, importId: 7));
-        var offers = store.Create<BestBuyOfferService>();
+        var offers = store.Get<BestBuyOfferService>();
 
         Assert.Equal([pending.Id, retryDue.Id], (await offers.GetOffersToUploadAsync(1, DateTime.UtcNow, 10)).Select(o => o.Id));
         Assert.Equal([noSku.Id], (await offers.GetOffersForCatalogCheckAsync(1, DateTime.UtcNow, 10)).Select(o => o.Id));
@@ -63,7 +63,7 @@ public class ServiceTests
         var queued = await store.InsertAsync(Record("A", open.Id, BestBuyOrderImportStatus.Imported, BestBuyShipmentStatus.Pending));
         var sent = await store.InsertAsync(Record("B", complete.Id, BestBuyOrderImportStatus.Imported, BestBuyShipmentStatus.Sent));
         var accepted = await store.InsertAsync(Record("C", 0, BestBuyOrderImportStatus.Accepted, BestBuyShipmentStatus.None));
-        var orders = store.Create<BestBuyOrderService>();
+        var orders = store.Get<BestBuyOrderService>();
 
         Assert.Equal([queued.Id], (await orders.GetOrdersForShipmentAsync(1, DateTime.UtcNow, 10)).Select(o => o.Id));
         Assert.Equal([queued.Id, accepted.Id], (await orders.GetOrdersToReconcileAsync(1, DateTime.UtcNow, 10)).Select(o => o.Id).Order());
@@ -75,7 +75,7 @@ public class ServiceTests
     {
         using var store = new TestStore();
         await store.Get<ISettingService>().SaveSettingAsync(new BestBuyMarketplaceSettings { LogMode = IntegrationLogMode.WarningsAndErrors });
-        var logs = store.Create<BestBuyLogService>(new Logger.ZENDATRALogger());
+        var logs = store.Get<BestBuyLogService>();
 
         await logs.LogAsync(null, BestBuyLogType.Offer, BestBuyLogLevel.Information, "info");
         await logs.LogAsync(null, BestBuyLogType.Offer, BestBuyLogLevel.Warning, "warning");

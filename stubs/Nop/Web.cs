@@ -114,8 +114,8 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
         public string Name => nameof(NopResourceDisplayNameAttribute);
 
         public override string DisplayName =>
-            EngineContext.Current.ServiceProvider?.CreateScope().ServiceProvider.GetService<ILocalizationService>()
-                ?.GetResourceAsync(ResourceKey).GetAwaiter().GetResult() ?? ResourceKey;
+            EngineContext.Current.ServiceProvider == null ? ResourceKey
+                : EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).GetAwaiter().GetResult();
     }
 
     public interface IModelAttribute
@@ -145,6 +145,24 @@ namespace Nop.Web.Framework.Mvc.Filters
 
 namespace Nop.Web.Framework.Controllers
 {
+    /// <summary>Validates each action argument with its registered FluentValidation validator, into the model state.</summary>
+    public class ValidatorActionFilter : IAsyncActionFilter
+    {
+        public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+        {
+            foreach (var argument in context.ActionArguments.Values.Where(a => a != null))
+            {
+                if (context.HttpContext.RequestServices.GetService(typeof(IValidator<>).MakeGenericType(argument.GetType())) is not IValidator validator)
+                    continue;
+                var result = await validator.ValidateAsync(new ValidationContext<object>(argument));
+                foreach (var error in result.Errors)
+                    context.ModelState.AddModelError(error.PropertyName, error.ErrorMessage);
+            }
+
+            await next();
+        }
+    }
+
     /// <summary>The action is chosen when the form holds one of the named submit buttons.</summary>
     public class FormValueRequiredAttribute : ActionMethodSelectorAttribute
     {
