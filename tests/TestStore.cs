@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using System.Reflection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Data;
@@ -61,6 +62,51 @@ public sealed class TestStore : IDisposable
         return entity;
     }
 
+    /// <summary>Calls a protected member of the manager the container builds: the code that runs behind the licence check.</summary>
+    public async Task<T> CallAsync<T>(string method, params object[] arguments)
+    {
+        var manager = Get<Services.BestBuyManager>();
+        var result = typeof(Services.BestBuyManager).GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .Invoke(manager, arguments);
+        if (result is Task task)
+        {
+            await task;
+            return task.GetType().GetProperty("Result") is { } property && property.PropertyType != typeof(void) && typeof(T) != typeof(object)
+                ? (T)property.GetValue(task) : default;
+        }
+
+        return (T)result;
+    }
+
+    /// <summary>Starts the marketplace stand-in on a loopback port; returns its base URL.</summary>
+    public string StartMarketplace()
+    {
+        Marketplace = BestBuyApi.BestBuyApiServer.Create(new WebApplicationOptions { ContentRootPath = Folder },
+            builder => builder.WebHost.UseUrls("http://127.0.0.1:0"));
+        Marketplace.StartAsync().GetAwaiter().GetResult();
+        return MarketplaceUrl = Marketplace.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+    }
+
+    public WebApplication Marketplace { get; private set; }
+    public string MarketplaceUrl { get; private set; }
+
+    /// <summary>An account on the marketplace stand-in's shop, with the shop data a connection test stores.</summary>
+    public async Task<Domain.BestBuyAccount> CreateAccountAsync(Action<Domain.BestBuyAccount> configure = null)
+    {
+        var url = MarketplaceUrl ?? StartMarketplace();
+        var account = new Domain.BestBuyAccount
+        {
+            Name = "Canada", Active = true, StoreId = 1, ApiKey = "stand-in-key", CustomApiUrl = url, ShopId = "2001", CurrencyCode = "CAD",
+            ProductIdType = "EAN", OfferStateCode = "11", UploadPrices = true, UploadStock = true, ImportOrders = true, AutoAcceptOrders = true,
+            ImportOrdersFromUtc = DateTime.UtcNow.AddDays(-1), VirtualCustomerEmail = "orders@example.test", UploadShipments = true,
+            DefaultCarrierCode = "CPCL", CarrierCodes = "CPCL | Canada Post", CancelOnBestBuy = true, MaxStock = 100,
+            CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow
+        };
+        configure?.Invoke(account);
+        await Get<Services.BestBuyAccountService>().InsertAccountAsync(account);
+        return account;
+    }
+
     /// <summary>Starts the host's web server on a loopback port and returns a client for it.</summary>
     public async Task<HttpClient> StartAsync()
     {
@@ -72,6 +118,7 @@ public sealed class TestStore : IDisposable
     public void Dispose()
     {
         Scope.Dispose();
+        Marketplace?.StopAsync().GetAwaiter().GetResult();
         App.StopAsync().GetAwaiter().GetResult();
         ((IDisposable)App).Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
