@@ -78,6 +78,10 @@ public sealed class TestStore : IDisposable
         return (T)result;
     }
 
+    /// <summary>Forgets the last offer import time, so that the client's one-import-a-minute throttle does not slow a test down.</summary>
+    public static void ResetImportThrottle() =>
+        ((System.Collections.IDictionary)typeof(Services.BestBuyHttpClient).GetField("_lastOfferImport", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+
     /// <summary>Starts the marketplace stand-in on a loopback port; returns its base URL.</summary>
     public string StartMarketplace()
     {

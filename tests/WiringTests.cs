@@ -47,7 +47,7 @@ public class WiringTests
         using var store = new TestStore();
         var types = typeof(BestBuyDefaults).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract).ToList();
         var parts = types.Where(t => t.IsSubclassOf(typeof(Controller)) || t.IsSubclassOf(typeof(ViewComponent))).ToList();
-        Assert.Equal(6, parts.Count);
+        Assert.Equal(7, parts.Count);
         foreach (var type in parts)
             Assert.NotNull(Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance(store.Services, type));
         foreach (var type in types.Where(t => typeof(IScheduleTask).IsAssignableFrom(t) || t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>))))

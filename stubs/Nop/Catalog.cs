@@ -13,6 +13,7 @@ namespace Nop.Services.Catalog
         Task<Product> GetProductByIdAsync(int productId);
         Task<Product> GetProductBySkuAsync(string sku);
         Task<IList<Product>> GetProductsByIdsAsync(int[] productIds);
+        Task<IPagedList<Product>> SearchProductsAsync(int pageIndex = 0, int pageSize = int.MaxValue, string keywords = null);
         Task InsertProductAsync(Product product);
         Task UpdateProductAsync(Product product);
         Task DeleteProductAsync(Product product);
@@ -37,6 +38,10 @@ namespace Nop.Services.Catalog
             string.IsNullOrWhiteSpace(sku) ? null : await _productRepository.Table.FirstOrDefaultAsync(p => !p.Deleted && p.Sku == sku.Trim());
 
         public Task<IList<Product>> GetProductsByIdsAsync(int[] productIds) => _productRepository.GetByIdsAsync(productIds);
+
+        public Task<IPagedList<Product>> SearchProductsAsync(int pageIndex = 0, int pageSize = int.MaxValue, string keywords = null) =>
+            _productRepository.Table.Where(p => !p.Deleted && (string.IsNullOrEmpty(keywords) || p.Name.Contains(keywords)))
+                .OrderBy(p => p.Id).ToPagedListAsync(pageIndex, pageSize);
 
         public Task InsertProductAsync(Product product) => _productRepository.InsertAsync(product);
 
