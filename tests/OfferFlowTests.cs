@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Tests;
 /// <summary>The offer flows behind the licence check, against the marketplace stand-in.</summary>
 public class OfferFlowTests
 {
-    private static async Task<(TestStore Store, BestBuyAccount Account, Product Product)> SetUpAsync(string gtin = "0012345678905", int stock = 8)
+    internal static async Task<(TestStore Store, BestBuyAccount Account, Product Product)> SetUpAsync(string gtin = "0012345678905", int stock = 8)
     {
         var store = new TestStore();
         TestStore.ResetImportThrottle();
@@ -26,7 +26,7 @@ public class OfferFlowTests
     private static BestBuyOffer Offer(TestStore store) => store.Get<IRepository<BestBuyOffer>>().Table.Single();
 
     /// <summary>Queue, catalogue check, upload and the import's result: the offer then waits for its status check.</summary>
-    private static async Task<BestBuyOffer> UploadAsync(TestStore store, BestBuyAccount account, Product product)
+    internal static async Task<BestBuyOffer> UploadAsync(TestStore store, BestBuyAccount account, Product product)
     {
         await store.Get<BestBuyManager>().EnqueueProductsAsync(account.Id, [product.Id]);
         await store.Get<BestBuyManager>().CheckCatalogAsync(account);

@@ -118,9 +118,9 @@ namespace Nop.Web.Framework.Infrastructure
             await currencies.InsertAsync(primary);
             await currencies.InsertAsync(new Currency { Name = "Canadian Dollar", CurrencyCode = "CAD", Rate = 1.37m, Published = true });
             var countries = provider.GetRequiredService<IRepository<Country>>();
-            var canada = new Country { Name = "Canada", TwoLetterIsoCode = "CA" };
+            var canada = new Country { Name = "Canada", TwoLetterIsoCode = "CA", ThreeLetterIsoCode = "CAN" };
             await countries.InsertAsync(canada);
-            await countries.InsertAsync(new Country { Name = "United States", TwoLetterIsoCode = "US" });
+            await countries.InsertAsync(new Country { Name = "United States", TwoLetterIsoCode = "US", ThreeLetterIsoCode = "USA" });
             await provider.GetRequiredService<IRepository<StateProvince>>()
                 .InsertAsync(new StateProvince { CountryId = canada.Id, Name = "Ontario", Abbreviation = "ON" });
 
