@@ -154,6 +154,21 @@ public class OfferFlowTests
     }
 
     [Fact]
+    public async Task Deleting_an_offered_product_in_the_host_writes_the_log_line()
+    {
+        var (store, account, product) = await SetUpAsync();
+        using var _ = store;
+        await UploadAsync(store, account, product);
+        var client = await store.StartAsync();
+
+        await client.PostAsync($"/Admin/DeleteProduct/{product.Id}", null);
+
+        var log = Assert.Single(store.Get<IRepository<BestBuyLog>>().Table.Where(l => l.LogTypeId == (int)BestBuyLogType.Notification).ToList());
+        Assert.Equal(product.Id, log.ProductId);
+        Assert.Contains("Headphones", log.Message);
+    }
+
+    [Fact]
     public async Task The_offer_page_actions_show_the_licence_message()
     {
         var (store, account, product) = await SetUpAsync();
