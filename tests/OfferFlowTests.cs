@@ -78,6 +78,9 @@ public class OfferFlowTests
         offer = Offer(store);
         Assert.Equal(BestBuyOfferStatus.Active, offer.Status);
         Assert.NotNull(offer.BestBuyOfferId);
+        var page = await (await store.StartAsync()).GetStringAsync($"/Admin/Product/{product.Id}");
+        Assert.Contains("NOP-HP-1", page);
+        Assert.Contains("Active", page);
     }
 
     [Fact]

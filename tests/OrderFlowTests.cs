@@ -94,6 +94,9 @@ public class OrderFlowTests
         Assert.Equal((2, 44m, 49.72m), (item.Quantity, Math.Round(item.PriceExclTax, 2), Math.Round(order.OrderTotal, 2)));
         Assert.Equal(6, (await setup.Store.Get<IProductService>().GetProductByIdAsync(setup.Product.Id)).StockQuantity);
         Assert.NotNull(await setup.Store.Get<IRepository<Address>>().GetByIdAsync(order.BillingAddressId));
+        var page = await (await setup.Store.StartAsync()).GetStringAsync($"/Admin/Order/{order.Id}");
+        Assert.Contains("bestbuy-order-panel", page);
+        Assert.Contains(setup.OrderId, page);
     }
 
     private static async Task<Shipment> ShipAsync(Setup setup, string trackingNumber)
