@@ -1,3 +1,4 @@
+// Part of the example host (stand-in for nopCommerce's web application).
 using MelveVo.Plugin.Marketplace.BestBuy;
 using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
 using Nop.Core.Infrastructure;

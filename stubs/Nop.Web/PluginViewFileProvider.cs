@@ -1,3 +1,4 @@
+// Part of the example host (stand-in for nopCommerce's web application).
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
 

@@ -1,3 +1,4 @@
+// Part of the example host (stand-in for nopCommerce's web application).
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Data;
 using Nop.Services.ScheduleTasks;
