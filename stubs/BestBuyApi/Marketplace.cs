@@ -30,6 +30,7 @@ public class CatalogProduct
 public class Offer
 {
     public long OfferId { get; set; }
+    public long ShopId { get; set; }
     public string ShopSku { get; set; }
     public CatalogProduct Product { get; set; }
     public decimal? Price { get; set; }
@@ -171,7 +172,7 @@ public class Marketplace
         var sku = (string)line["shop_sku"];
         try
         {
-            var offer = Offers.FirstOrDefault(o => o.ShopSku == sku && o.OfferId / 1_000_000 == shop.ShopId);
+            var offer = Offers.FirstOrDefault(o => o.ShopSku == sku && o.ShopId == shop.ShopId);
             if (string.IsNullOrWhiteSpace(sku))
                 throw new MarketplaceException(400, "The shop_sku is missing");
             if ((string)line["update_delete"] == "DELETE")
@@ -199,7 +200,7 @@ public class Marketplace
                 {
                     var product = FindProduct((string)line["product_id_type"], (string)line["product_id"])
                         ?? throw new MarketplaceException(400, $"The product {line["product_id_type"]}|{line["product_id"]} is not in the catalogue");
-                    offer = new Offer { OfferId = shop.ShopId * 1_000_000 + NextId(), ShopSku = sku, Product = product, StateCode = "11" };
+                    offer = new Offer { OfferId = NextId(), ShopId = shop.ShopId, ShopSku = sku, Product = product, StateCode = "11" };
                     Offers.Add(offer);
                     Count(import, "offer_inserted");
                 }
@@ -232,7 +233,7 @@ public class Marketplace
         return csv.ToString();
     }
 
-    public IEnumerable<Offer> ShopOffers(Shop shop) => Offers.Where(o => o.OfferId / 1_000_000 == shop.ShopId).OrderBy(o => o.OfferId);
+    public IEnumerable<Offer> ShopOffers(Shop shop) => Offers.Where(o => o.ShopId == shop.ShopId).OrderBy(o => o.OfferId);
 
     public static object OfferJson(Offer offer)
     {

@@ -348,7 +348,6 @@ namespace Nop.Core.Domain.Shipping
         public int OrderId { get; set; }
         public string TrackingNumber { get; set; }
         public DateTime? ShippedDateUtc { get; set; }
-        public DateTime? DeliveryDateUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
 

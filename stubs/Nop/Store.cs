@@ -318,7 +318,6 @@ namespace Nop.Services.Logging
     public interface ILogger
     {
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
     }
 
     /// <summary>The store's log: rows of the Log table.</summary>
@@ -328,11 +327,8 @@ namespace Nop.Services.Logging
 
         public DefaultLogger(IRepository<Log> logRepository) => _logRepository = logRepository;
 
-        private Task InsertAsync(int level, string message, Exception exception) => _logRepository.InsertAsync(
-            new Log { LogLevelId = level, ShortMessage = message, FullMessage = exception?.ToString(), CreatedOnUtc = DateTime.UtcNow });
-
-        public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) => InsertAsync(40, message, exception);
-        public Task InformationAsync(string message, Exception exception = null, Customer customer = null) => InsertAsync(20, message, exception);
+        public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) => _logRepository.InsertAsync(
+            new Log { LogLevelId = 40, ShortMessage = message, FullMessage = exception?.ToString(), CreatedOnUtc = DateTime.UtcNow });
     }
 }
 

@@ -1,6 +1,5 @@
 // Stand-in for nopCommerce's Nop.Web.Framework and the admin area's bases: models, grids, filters, routing,
 // menu, widgets, validators and notifications, over ASP.NET Core MVC.
-using System.Linq.Expressions;
 using FluentValidation;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -41,8 +40,6 @@ namespace Nop.Web.Framework.Models
     {
         public int Page { get; set; } = 1;
         public int PageSize { get; set; } = 15;
-        public int Length { get; set; }
-        public int Start { get; set; }
         public string AvailablePageSizes { get; set; }
 
         public void SetGridPageSize() => SetGridPageSize(15, "15, 50, 100");
@@ -105,22 +102,15 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
 {
     /// <summary>The display name is the locale resource of the key.</summary>
     [AttributeUsage(AttributeTargets.Property)]
-    public class NopResourceDisplayNameAttribute : System.ComponentModel.DisplayNameAttribute, IModelAttribute
+    public class NopResourceDisplayNameAttribute : System.ComponentModel.DisplayNameAttribute
     {
         public NopResourceDisplayNameAttribute(string resourceKey) : base(resourceKey) => ResourceKey = resourceKey;
 
         public string ResourceKey { get; }
 
-        public string Name => nameof(NopResourceDisplayNameAttribute);
-
         public override string DisplayName =>
             EngineContext.Current.ServiceProvider == null ? ResourceKey
                 : EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).GetAwaiter().GetResult();
-    }
-
-    public interface IModelAttribute
-    {
-        string Name { get; }
     }
 }
 
