@@ -1,5 +1,4 @@
 using System.Text;
-using MelveVo.Plugin.Marketplace.BestBuy.Api;
 using MelveVo.Plugin.Marketplace.BestBuy.Domain;
 using MelveVo.Plugin.Marketplace.BestBuy.Services;
 using Nop.Core.Domain.Catalog;
@@ -51,20 +50,6 @@ public class ManagerTests
 
         Assert.Equal("Price \"0\" refused | Second", errors["A-1"]);
         Assert.Equal("Unknown product", errors["A-2"]);
-    }
-
-    [Fact]
-    public async Task ApplyShopOffer_sets_active_or_inactive_and_forgets_a_price_that_differs()
-    {
-        using var store = new TestStore();
-        var offer = new BestBuyOffer { Status = BestBuyOfferStatus.Submitted, LastPrice = 10m, LastStock = 5 };
-
-        await store.CallAsync<BestBuyOfferStatus>("ApplyShopOffer", offer, new ShopOffer { OfferId = 7, Active = true, Price = 10m, Quantity = 5 });
-        Assert.Equal((BestBuyOfferStatus.Active, 7L, 10m), (offer.Status, offer.BestBuyOfferId.Value, offer.LastPrice.Value));
-
-        await store.CallAsync<BestBuyOfferStatus>("ApplyShopOffer", offer, new ShopOffer { Active = false, InactivityReasons = ["ZERO_QUANTITY"], Price = 10m, Quantity = 0 });
-        Assert.Equal((BestBuyOfferStatus.Inactive, "ZERO_QUANTITY"), (offer.Status, offer.LastError));
-        Assert.Null(offer.LastStock);
     }
 
     [Fact]

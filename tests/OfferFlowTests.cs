@@ -81,6 +81,7 @@ public class OfferFlowTests
         var page = await (await store.StartAsync()).GetStringAsync($"/Admin/Product/{product.Id}");
         Assert.Contains("NOP-HP-1", page);
         Assert.Contains("Active", page);
+        Assert.Contains($"<h3>{Areas.Admin.Factories.BestBuyModelFactory.GetAccountDisplayName(account)}</h3>", page);
     }
 
     [Fact]

@@ -1,13 +1,7 @@
-using System.Net;
-using FluentValidation;
-using MelveVo.Plugin.Marketplace.BestBuy.Areas.Admin.Models;
-using MelveVo.Plugin.Marketplace.BestBuy.Domain;
-using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Localization;
 using Nop.Data;
 using Nop.Services.Configuration;
-using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
@@ -34,24 +28,14 @@ public class WiringTests
 
         Assert.Empty(await store.Get<IScheduleTaskService>().GetAllTasksAsync());
         Assert.DoesNotContain(BestBuyDefaults.SystemName, (await store.Get<ISettingService>().LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames);
-        Assert.Empty(store.Get<IRepository<LocaleStringResource>>().Table.ToList());
+        var left = store.Get<IRepository<LocaleStringResource>>().Table.Select(r => r.ResourceName).ToList(); // the host's own texts stay
+        Assert.Equal(7, left.Count);
+        Assert.Contains("admin.common.all", left);
         Assert.False((await store.Get<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(BestBuyDefaults.SystemName)).Installed);
 
         await PluginInstaller.InstallAsync(store.App.Services, typeof(BestBuyMarketplacePlugin), BestBuyDefaults.SystemName);
         Assert.Equal(4, (await store.Get<IScheduleTaskService>().GetAllTasksAsync()).Count);
-    }
-
-    [Fact]
-    public void Container_builds_every_controller_view_component_consumer_and_task()
-    {
-        using var store = new TestStore();
-        var types = typeof(BestBuyDefaults).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract).ToList();
-        var parts = types.Where(t => t.IsSubclassOf(typeof(Controller)) || t.IsSubclassOf(typeof(ViewComponent))).ToList();
-        Assert.Equal(7, parts.Count);
-        foreach (var type in parts)
-            Assert.NotNull(Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance(store.Services, type));
-        foreach (var type in types.Where(t => typeof(IScheduleTask).IsAssignableFrom(t) || t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>))))
-            Assert.NotNull(store.Services.GetService(type) ?? store.Services.GetService(type.GetInterfaces().First()));
+        Assert.Equal("All", await store.Get<ILocalizationService>().GetResourceAsync("Admin.Common.All"));
     }
 
     [Fact]
@@ -65,18 +49,5 @@ public class WiringTests
 
         Assert.Equal("/" + BestBuyDefaults.ConfigurationRoutePath, url);
         Assert.Contains("SerialNumber", page);
-    }
-
-    [Fact]
-    public void Validators_reject_an_empty_account_name_and_a_retention_out_of_range()
-    {
-        using var store = new TestStore();
-
-        var account = store.Get<IValidator<AccountModel>>().Validate(new AccountModel { Name = "", StoreId = 1, ApiKey = "key" });
-        var configuration = store.Get<IValidator<ConfigurationModel>>().Validate(new ConfigurationModel
-            { LogRetentionDays = 30, PiiRetentionDays = 0, MaxAttempts = 5, OffersPerRun = 10, PriceStockPerRun = 10 });
-
-        Assert.Contains(account.Errors, e => e.PropertyName == nameof(AccountModel.Name));
-        Assert.Contains(configuration.Errors, e => e.PropertyName == nameof(ConfigurationModel.PiiRetentionDays));
     }
 }

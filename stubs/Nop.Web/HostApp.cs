@@ -2,6 +2,7 @@
 using MelveVo.Plugin.Marketplace.BestBuy;
 using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
 using Nop.Core.Infrastructure;
+using Nop.Services.Localization;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
@@ -15,6 +16,18 @@ namespace Nop.Web;
 /// </summary>
 public static class HostApp
 {
+    /// <summary>The host's own texts that the plug-in's screens and validators read.</summary>
+    private static readonly Dictionary<string, string> _hostResources = new()
+    {
+        ["Account.Fields.Email.Required"] = "Enter a valid e-mail address.",
+        ["Admin.Catalog.Products.List.SearchCategory"] = "Category",
+        ["Admin.Catalog.Products.List.SearchProductName"] = "Product name",
+        ["Admin.Common.All"] = "All",
+        ["Admin.Common.Deleted"] = "Deleted.",
+        ["Validation.FieldHasWrongFormat"] = "The value has a wrong format.",
+        ["Validation.FieldTooLong.Exact"] = "The value is too long."
+    };
+
     public static async Task<WebApplication> CreateAsync(WebApplicationOptions options, Action<WebApplicationBuilder> configure = null)
     {
         var builder = WebApplication.CreateBuilder(options);
@@ -39,6 +52,8 @@ public static class HostApp
         var app = builder.Build();
         EngineContext.Current.ServiceProvider = app.Services;
         await NopStandIn.SeedStoreAsync(app.Services);
+        using (var scope = app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(_hostResources);
         foreach (var pluginType in PluginInstaller.GetPluginTypes(data))
             await PluginInstaller.InstallAsync(app.Services, pluginType, BestBuyDefaults.SystemName);
 
