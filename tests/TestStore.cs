@@ -53,9 +53,6 @@ public sealed class TestStore : IDisposable
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
-    /// <summary>Builds a class of the plug-in from the container's services.</summary>
-    public T Create<T>(params object[] parameters) => ActivatorUtilities.CreateInstance<T>(Services, parameters);
-
     public async Task<TEntity> InsertAsync<TEntity>(TEntity entity) where TEntity : Nop.Core.BaseEntity
     {
         await Get<IRepository<TEntity>>().InsertAsync(entity);

@@ -27,12 +27,12 @@ public partial class BestBuyManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim acw = new(1, 1);
-    private static readonly SemaphoreSlim b = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> c = new();
-    private static readonly SemaphoreSlim d = new(1, 1);
-    private static readonly ConcurrentDictionary<int, (DateTime LastScanUtc, DateTime LastWatermarkUtc, int HotScanCount, DateTime AggressiveUntilUtc)> e = new();
-    private static readonly SemaphoreSlim f = new(1, 1);
+    private static readonly SemaphoreSlim _refundLifecycleLock = new(1, 1);
+    private static readonly SemaphoreSlim _stockRunSemaphore = new(1, 1);
+    private static readonly ConcurrentDictionary<int, DateTime> _rateLimitedAccounts = new();
+    private static readonly SemaphoreSlim _shipmentReconciliationLock = new(1, 1);
+    private static readonly ConcurrentDictionary<int, (DateTime LastScanUtc, DateTime LastWatermarkUtc, int HotScanCount, DateTime AggressiveUntilUtc)> _shipmentReconciliationState = new();
+    private static readonly SemaphoreSlim _shippingProviderLock = new(1, 1);
     private static readonly ConcurrentDictionary<int, int> _priceStockCursors = new();
     private static readonly SemaphoreSlim _runSemaphore = new(1, 1);
 

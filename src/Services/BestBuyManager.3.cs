@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <param name="importIds">Already loaded import identifiers; <c>null</c> to load the pending ones from the database</param>
         protected virtual async Task ProcessImportResultsAsync(BestBuyAccount account, IList<long> importIds = null)
         {
-            await b.WaitAsync();
+            await _stockRunSemaphore.WaitAsync();
 
             try
             {
@@ -238,7 +238,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
             finally
             {
-                b.Release();
+                _stockRunSemaphore.Release();
             }
         }
 

@@ -82,7 +82,7 @@ public partial class BestBuyManager
         var offers = selectedOffers.Where(offer => offer.Status != BestBuyOfferStatus.Removed).Take(BestBuyDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = offerIds.Count - offers.Count;
 
-        if (!await acw.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
             result.IsBusy = true;
 
@@ -167,7 +167,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            acw.Release();
+            _refundLifecycleLock.Release();
         }
 
         return result;
@@ -194,14 +194,14 @@ public partial class BestBuyManager
 
         // A pass offered while the tick or another run still holds the lock is
         // refused, like any other run.
-        if (!await acw.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
             return (0, 0, 0, 0, "Another run is in progress. Try again later.");
 
         try
         {
             await ProcessImportResultsAsync(account, null);
 
-            c[account.Id] = DateTime.UtcNow;
+            _rateLimitedAccounts[account.Id] = DateTime.UtcNow;
 
             return await RunCataloguePassAsync(account);
         }
@@ -215,7 +215,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            acw.Release();
+            _refundLifecycleLock.Release();
         }
     }
 

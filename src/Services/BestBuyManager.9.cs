@@ -93,7 +93,7 @@ public partial class BestBuyManager
         var sequenceStartUtc = now;
 
         //continue a previous run only while the watermark is unchanged
-        if (e.TryGetValue(account.Id, out var resume) && resume.Item1 == watermarkUtc)
+        if (_shipmentReconciliationState.TryGetValue(account.Id, out var resume) && resume.Item1 == watermarkUtc)
         {
             fromUtc = resume.Item2;
             offset = resume.Item3;
@@ -150,13 +150,13 @@ public partial class BestBuyManager
         if (!complete)
         {
             //store the resume point and keep the watermark so the next run continues this feed
-            e[account.Id] = (watermarkUtc, fromUtc, offset, sequenceStartUtc);
+            _shipmentReconciliationState[account.Id] = (watermarkUtc, fromUtc, offset, sequenceStartUtc);
 
             return;
         }
 
         //move the watermark to the start of this feed sequence
-        e.TryRemove(account.Id, out _);
+        _shipmentReconciliationState.TryRemove(account.Id, out _);
 
         if (!hadErrors)
         {
@@ -176,7 +176,7 @@ public partial class BestBuyManager
     {
         var result = new BestBuyRunResult();
 
-        if (!await d.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _shipmentReconciliationLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -212,7 +212,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            d.Release();
+            _shipmentReconciliationLock.Release();
         }
 
         return result;

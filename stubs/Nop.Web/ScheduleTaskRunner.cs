@@ -17,24 +17,24 @@ public class ScheduleTaskRunner : BackgroundService
         _logger = logger;
     }
 
-    public static async Task RunAsync(IServiceProvider services, ScheduleTask task, Microsoft.Extensions.Logging.ILogger logger)
+    private async Task RunAsync(ScheduleTask task)
     {
-        using var scope = services.CreateScope();
+        using var scope = _services.CreateScope();
         var taskService = scope.ServiceProvider.GetRequiredService<IScheduleTaskService>();
         var type = scope.ServiceProvider.GetRequiredService<NopDataSettings>().Assemblies
             .Select(assembly => assembly.GetType(task.Type)).FirstOrDefault(t => t != null);
         task.LastStartUtc = DateTime.UtcNow;
         await taskService.UpdateTaskAsync(task);
-        logger.LogInformation("Schedule task {Name} started", task.Name);
+        _logger.LogInformation("Schedule task {Name} started", task.Name);
         try
         {
             await ((IScheduleTask)scope.ServiceProvider.GetRequiredService(type)).ExecuteAsync();
             task.LastSuccessUtc = DateTime.UtcNow;
-            logger.LogInformation("Schedule task {Name} ended", task.Name);
+            _logger.LogInformation("Schedule task {Name} ended", task.Name);
         }
         catch (Exception exception)
         {
-            logger.LogError(exception, "Schedule task {Name} failed", task.Name);
+            _logger.LogError(exception, "Schedule task {Name} failed", task.Name);
         }
 
         task.LastEndUtc = DateTime.UtcNow;
@@ -49,7 +49,7 @@ public class ScheduleTaskRunner : BackgroundService
             using var scope = _services.CreateScope();
             foreach (var task in await scope.ServiceProvider.GetRequiredService<IScheduleTaskService>().GetAllTasksAsync())
                 if (task.Enabled && (task.LastStartUtc == null || task.LastStartUtc.Value.AddSeconds(task.Seconds) <= DateTime.UtcNow))
-                    await RunAsync(_services, task, _logger);
+                    await RunAsync(task);
         }
     }
 }
