@@ -145,7 +145,7 @@ public class OfferFlowTests
         var local = Offer(store);
         await store.Get<IRepository<BestBuyOffer>>().DeleteAsync(local);
 
-        var (_, linked, _, _, error) = await store.Get<BestBuyManager>().RunCataloguePassAsync(account);
+        var (linked, _, _, _, error) = await store.Get<BestBuyManager>().RunCataloguePassAsync(account);
         var relinked = Offer(store);
         relinked.Reference = "NOP-GONE";
         await store.Get<BestBuyOfferService>().UpdateOfferAsync(relinked);
@@ -170,6 +170,7 @@ public class OfferFlowTests
         var log = Assert.Single(store.Get<IRepository<BestBuyLog>>().Table.Where(l => l.LogTypeId == (int)BestBuyLogType.Notification).ToList());
         Assert.Equal(product.Id, log.ProductId);
         Assert.Contains("Headphones", log.Message);
+        Assert.Empty(store.Get<IRepository<BestBuyOffer>>().Table.ToList());
     }
 
     [Fact]

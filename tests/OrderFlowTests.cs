@@ -99,11 +99,11 @@ public class OrderFlowTests
         Assert.Contains(setup.OrderId, page);
     }
 
-    private static async Task<Shipment> ShipAsync(Setup setup, string trackingNumber)
+    private static async Task<Shipment> ShipAsync(Setup setup, string trackingNumber, int? quantity = null)
     {
         var shipment = await setup.Store.InsertAsync(new Shipment { OrderId = setup.StoreOrder().Id, TrackingNumber = trackingNumber, ShippedDateUtc = DateTime.UtcNow });
         var item = (await setup.Store.Get<IOrderService>().GetOrderItemsAsync(shipment.OrderId)).Single();
-        await setup.Store.InsertAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = item.Quantity });
+        await setup.Store.InsertAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = quantity ?? item.Quantity });
         await setup.Store.Get<IEventPublisher>().PublishAsync(new ShipmentSentEvent(shipment));
         await setup.Store.CallAsync<object>("SendOrderShipmentAsync", setup.Account, setup.Record());
         return shipment;
@@ -124,6 +124,18 @@ public class OrderFlowTests
         Assert.Equal(BestBuyShipmentStatus.Sent, setup.Record().ShipmentStatus);
         // the late tracking number is sent only behind its own licence check, which the refusing licence server holds shut
         Assert.Equal("TRACK-1", (string)(await setup.MarketplaceOrderAsync())["shipping_tracking"]);
+    }
+
+    [Fact]
+    public async Task A_last_shipment_without_tracking_sends_the_number_of_an_earlier_one()
+    {
+        using var setup = await StoreOrderAsync();
+
+        await ShipAsync(setup, "TRACK-1", 1);
+        await ShipAsync(setup, null, 1);
+
+        var shipped = await setup.MarketplaceOrderAsync();
+        Assert.Equal(("SHIPPED", "TRACK-1"), ((string)shipped["order_state"], (string)shipped["shipping_tracking"]));
     }
 
     [Fact]

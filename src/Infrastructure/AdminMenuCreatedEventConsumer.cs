@@ -73,8 +73,8 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
             companyNode = new AdminMenuItem
             {
                 Visible = true,
-                SystemName = "MenuTitle",
-                Title = "MenuTitle",
+                SystemName = "Marketplaces",
+                Title = "Marketplaces",
                 IconClass = "far fa-dot-circle"
             };
             rootMenuItem.ChildNodes.Add(companyNode);

@@ -105,7 +105,7 @@ public partial class BestBuyManager
         }
 
         var latestShipment = shipments.Last();
-        var trackingNumber = GetTrackingNumber(latestShipment);
+        var trackingNumber = GetTrackingNumber(latestShipment) ?? shipments.Select(GetTrackingNumber).LastOrDefault(number => !string.IsNullOrEmpty(number));
         var trackingNumbers = shipments
             .Select(GetTrackingNumber)
             .Where(number => !string.IsNullOrEmpty(number))

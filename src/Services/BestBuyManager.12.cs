@@ -256,7 +256,7 @@ public partial class BestBuyManager
     private static string GetLogisticClassValue(LogisticClass logisticClass)
     {
         return logisticClass.Code.Trim() + " - " + logisticClass.Label?.Trim() +
-            (string.IsNullOrWhiteSpace(logisticClass.Description) ? string.Empty : " - " + logisticClass.Description.Trim() + ")");
+            (string.IsNullOrWhiteSpace(logisticClass.Description) ? string.Empty : " (" + logisticClass.Description.Trim() + ")");
     }
 
     private static bool IsShippingTypeUsable(ShippingType? shippingType)

@@ -62,7 +62,7 @@ public partial class BestBuyManager
                     }
 
                     processedOfferIds.Add(cachedOffer.Id);
-                    importedCount++;
+                    updatedCount++;
                     continue;
                 }
 
@@ -139,7 +139,7 @@ public partial class BestBuyManager
 
                         cachedOffers[reference] = offerData;
                         processedOfferIds.Add(offerData.Id);
-                        updatedCount++;
+                        importedCount++;
                     }
                 }
             }

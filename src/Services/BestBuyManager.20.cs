@@ -131,7 +131,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                 var logisticClassSeparator = await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.CarrierSeparator");
                 account.LogisticClassCodes = string.Join(Environment.NewLine, logisticClasses.Select(item => $"{item.Code.Trim()}{logisticClassSeparator}{item.Label?.Trim()}{(string.IsNullOrWhiteSpace(item.Description) ? string.Empty : $" [{item.Description.Trim()}]")}"));
 
-                if (!string.IsNullOrWhiteSpace(account.LogisticClass) && logisticClasses.Any() && !logisticClasses.Any(item => item.Code == account.LogisticClass))
+                if (!string.IsNullOrWhiteSpace(account.LogisticClass) && logisticClasses.Any() && !logisticClasses.Any(item => item.Code.Trim() == account.LogisticClass.Trim()))
                     warningMessages.Add($"{await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.LogisticClass")} {account.LogisticClass} {await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.LogisticClass.NotExist")}");
             }
             else
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             if (shippingTypesResponse.IsSuccess)
             {
                 var mandatoryTracking = $", {await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.MandatoryTracking")}";
-                messages.Add($"{await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.ShippingTypes")}{string.Join(", ", (shippingTypesResponse.Data?.ShippingTypes ?? []).Where(item => !string.IsNullOrWhiteSpace(item?.Code)).Select(item => $"{item.Code} ({item.Label}{(item.MandatoryTracking == true ? mandatoryTracking : string.Empty)}"))}");
+                messages.Add($"{await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.ShippingTypes")}{string.Join(", ", (shippingTypesResponse.Data?.ShippingTypes ?? []).Where(item => !string.IsNullOrWhiteSpace(item?.Code)).Select(item => $"{item.Code} ({item.Label}{(item.MandatoryTracking == true ? mandatoryTracking : string.Empty)})"))}");
             }
             else
                 messages.Add($"{await _localizationService.GetResourceAsync("Plugins.MelveVo.BestBuy.Connection.ShippingTypes.Error")}{shippingTypesResponse.Error}.");

@@ -37,16 +37,30 @@ public partial class BestBuyManager
             .Where(offer => !IsSkippedProductMarker(offer)).Take(BestBuyDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = offerIds.Count - offers.Count;
 
-        foreach (var (account, accountOffers) in await GroupByAccountAsync(offers))
+        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
-            // Read what Best Buy already answered for the earlier submissions first.
-            await ProcessImportResultsAsync(account, accountOffers
-                .Where(offer => offer.ImportId.HasValue).Select(offer => offer.ImportId!.Value).ToList());
+            result.IsBusy = true;
 
-            // Reread after the import results, which may have changed the offers.
-            var refreshed = await _offerService.GetOffersByIdsAsync(accountOffers.Select(offer => offer.Id).ToList());
+            return result;
+        }
 
-            await VerifyOffersAsync(account, refreshed, result);
+        try
+        {
+            foreach (var (account, accountOffers) in await GroupByAccountAsync(offers))
+            {
+                // Read what Best Buy already answered for the earlier submissions first.
+                await ProcessImportResultsAsync(account, accountOffers
+                    .Where(offer => offer.ImportId.HasValue).Select(offer => offer.ImportId!.Value).ToList());
+
+                // Reread after the import results, which may have changed the offers.
+                var refreshed = await _offerService.GetOffersByIdsAsync(accountOffers.Select(offer => offer.Id).ToList());
+
+                await VerifyOffersAsync(account, refreshed, result);
+            }
+        }
+        finally
+        {
+            _refundLifecycleLock.Release();
         }
 
         return result;

@@ -137,6 +137,8 @@ public class EventConsumers :
             foreach (var group in activeOffers.GroupBy(offer => offer.AccountId))
             {
                 var account = await _accountService.GetAccountByIdAsync(group.Key);
+                foreach (var offer in group)
+                    await _offerService.DeleteOfferAsync(offer);
 
                 await _logService.LogAsync(account, BestBuyLogType.Notification, BestBuyLogLevel.Information,
                     $"Product \"{product.Name}\" was deleted from nopCommerce: " +
