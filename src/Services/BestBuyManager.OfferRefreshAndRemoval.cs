@@ -37,7 +37,7 @@ public partial class BestBuyManager
             .Where(offer => !IsSkippedProductMarker(offer)).Take(BestBuyDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = offerIds.Count - offers.Count;
 
-        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _offerRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
             result.IsBusy = true;
 
@@ -60,7 +60,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _refundLifecycleLock.Release();
+            _offerRunLock.Release();
         }
 
         return result;
@@ -96,7 +96,7 @@ public partial class BestBuyManager
         var offers = selectedOffers.Where(offer => offer.Status != BestBuyOfferStatus.Removed).Take(BestBuyDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = offerIds.Count - offers.Count;
 
-        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _offerRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
             result.IsBusy = true;
 
@@ -181,7 +181,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _refundLifecycleLock.Release();
+            _offerRunLock.Release();
         }
 
         return result;
@@ -208,14 +208,14 @@ public partial class BestBuyManager
 
         // A pass offered while the tick or another run still holds the lock is
         // refused, like any other run.
-        if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _offerRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
             return (0, 0, 0, 0, "Another run is in progress. Try again later.");
 
         try
         {
             await ProcessImportResultsAsync(account, null);
 
-            _rateLimitedAccounts[account.Id] = DateTime.UtcNow;
+            _lastCataloguePassUtc[account.Id] = DateTime.UtcNow;
 
             return await RunCataloguePassAsync(account);
         }
@@ -229,7 +229,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _refundLifecycleLock.Release();
+            _offerRunLock.Release();
         }
     }
 

@@ -89,7 +89,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             var result = new BestBuyRunResult();
 
             //a run triggered from a page is given a chance to start once the current one finishes
-            if (!await _refundLifecycleLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _offerRunLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -140,12 +140,12 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                         await VerifyOffersAsync(account);
 
                         var now = DateTime.UtcNow;
-                        var passDue = !_rateLimitedAccounts.TryGetValue(account.Id, out var lastCataloguePass) ||
+                        var passDue = !_lastCataloguePassUtc.TryGetValue(account.Id, out var lastCataloguePass) ||
                             lastCataloguePass < now.Add(-BestBuyDefaults.CataloguePassInterval);
 
                         if (passDue && await _offerService.HasOffersOnBestBuyAsync(account.Id))
                         {
-                            _rateLimitedAccounts[account.Id] = now;
+                            _lastCataloguePassUtc[account.Id] = now;
                             await RunCataloguePassAsync(account);
                         }
                     }
@@ -159,7 +159,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
             finally
             {
-                _refundLifecycleLock.Release();
+                _offerRunLock.Release();
             }
 
             return result;
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
 
             //the same upload lock the scheduled run holds, so two triggers serialise rather than race
-            if (!await _refundLifecycleLock.WaitAsync(BestBuyDefaults.ManualRunWait))
+            if (!await _offerRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -284,7 +284,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
             finally
             {
-                _refundLifecycleLock.Release();
+                _offerRunLock.Release();
             }
 
             return result;

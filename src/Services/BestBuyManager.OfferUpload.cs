@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         /// <param name="importIds">Already loaded import identifiers; <c>null</c> to load the pending ones from the database</param>
         protected virtual async Task ProcessImportResultsAsync(BestBuyAccount account, IList<long> importIds = null)
         {
-            await _stockRunSemaphore.WaitAsync();
+            await _importResultsLock.WaitAsync();
 
             try
             {
@@ -238,7 +238,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
             }
             finally
             {
-                _stockRunSemaphore.Release();
+                _importResultsLock.Release();
             }
         }
 

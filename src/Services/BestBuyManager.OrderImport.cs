@@ -93,11 +93,11 @@ public partial class BestBuyManager
         var sequenceStartUtc = now;
 
         //continue a previous run only while the watermark is unchanged
-        if (_shipmentReconciliationState.TryGetValue(account.Id, out var resume) && resume.Item1 == watermarkUtc)
+        if (_orderImportResumePoints.TryGetValue(account.Id, out var resume) && resume.WatermarkUtc == watermarkUtc)
         {
-            fromUtc = resume.Item2;
-            offset = resume.Item3;
-            sequenceStartUtc = resume.Item4;
+            fromUtc = resume.FromUtc;
+            offset = resume.Offset;
+            sequenceStartUtc = resume.SequenceStartUtc;
         }
 
         var complete = false;
@@ -150,13 +150,13 @@ public partial class BestBuyManager
         if (!complete)
         {
             //store the resume point and keep the watermark so the next run continues this feed
-            _shipmentReconciliationState[account.Id] = (watermarkUtc, fromUtc, offset, sequenceStartUtc);
+            _orderImportResumePoints[account.Id] = (watermarkUtc, fromUtc, offset, sequenceStartUtc);
 
             return;
         }
 
         //move the watermark to the start of this feed sequence
-        _shipmentReconciliationState.TryRemove(account.Id, out _);
+        _orderImportResumePoints.TryRemove(account.Id, out _);
 
         if (!hadErrors)
         {
@@ -176,7 +176,7 @@ public partial class BestBuyManager
     {
         var result = new BestBuyRunResult();
 
-        if (!await _shipmentReconciliationLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _orderImportLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -212,7 +212,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _shipmentReconciliationLock.Release();
+            _orderImportLock.Release();
         }
 
         return result;

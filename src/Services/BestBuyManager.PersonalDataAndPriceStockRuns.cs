@@ -52,7 +52,7 @@ public partial class BestBuyManager
     public virtual async Task<BestBuyRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new BestBuyRunResult();
-        if (!await _shippingProviderLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _priceStockRunLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -88,7 +88,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _shippingProviderLock.Release();
+            _priceStockRunLock.Release();
         }
 
         return result;
@@ -108,7 +108,7 @@ public partial class BestBuyManager
             .Where(offer => offer.Status == BestBuyOfferStatus.Active || offer.Status == BestBuyOfferStatus.Inactive)
             .Take(BestBuyDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = offerIds.Count - offers.Count;
-        if (!await _shippingProviderLock.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _priceStockRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -135,7 +135,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _shippingProviderLock.Release();
+            _priceStockRunLock.Release();
         }
 
         return result;

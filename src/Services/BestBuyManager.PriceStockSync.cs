@@ -41,9 +41,7 @@ public partial class BestBuyManager
                 break;
 
             cursor = selectedOffers.Max(offer => offer.Id);
-            var productLookups = await LoadOfferProductsAsync(selectedOffers);
-            var products = productLookups.Item1;
-            var combinations = productLookups.Item2;
+            var (products, combinations) = await LoadOfferProductsAsync(selectedOffers);
             foreach (var offer in selectedOffers)
             {
                 if (updates.Count >= maxUpdates)
@@ -57,9 +55,7 @@ public partial class BestBuyManager
                     decimal? price = null;
                     if (account.UploadPrices && currency != null)
                     {
-                        var priceResult = await _offerBuilder.GetPriceAsync(account, currency, product, combination);
-                        price = priceResult.Item1;
-                        var warning = priceResult.Item2;
+                        (price, var warning) = await _offerBuilder.GetPriceAsync(account, currency, product, combination);
                         if (price == null)
                         {
                             if (offer.LastPrice == null)

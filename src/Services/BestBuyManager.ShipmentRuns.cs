@@ -27,14 +27,14 @@ public partial class BestBuyManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim _refundLifecycleLock = new(1, 1);
-    private static readonly SemaphoreSlim _stockRunSemaphore = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> _rateLimitedAccounts = new();
-    private static readonly SemaphoreSlim _shipmentReconciliationLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, (DateTime LastScanUtc, DateTime LastWatermarkUtc, int HotScanCount, DateTime AggressiveUntilUtc)> _shipmentReconciliationState = new();
-    private static readonly SemaphoreSlim _shippingProviderLock = new(1, 1);
+    private static readonly SemaphoreSlim _offerRunLock = new(1, 1);
+    private static readonly SemaphoreSlim _importResultsLock = new(1, 1);
+    private static readonly ConcurrentDictionary<int, DateTime> _lastCataloguePassUtc = new();
+    private static readonly SemaphoreSlim _orderImportLock = new(1, 1);
+    private static readonly ConcurrentDictionary<int, (DateTime WatermarkUtc, DateTime FromUtc, int Offset, DateTime SequenceStartUtc)> _orderImportResumePoints = new();
+    private static readonly SemaphoreSlim _priceStockRunLock = new(1, 1);
     private static readonly ConcurrentDictionary<int, int> _priceStockCursors = new();
-    private static readonly SemaphoreSlim _runSemaphore = new(1, 1);
+    private static readonly SemaphoreSlim _shipmentRunLock = new(1, 1);
 
     #endregion
 
@@ -68,7 +68,7 @@ public partial class BestBuyManager
     public virtual async Task<BestBuyRunResult> SendShipmentsAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new BestBuyRunResult();
-        if (!await _runSemaphore.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _shipmentRunLock.WaitAsync(waitForRun ? BestBuyDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -119,7 +119,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _runSemaphore.Release();
+            _shipmentRunLock.Release();
         }
 
         return result;
@@ -142,7 +142,7 @@ public partial class BestBuyManager
             .Take(BestBuyDefaults.MaxRowsPerAdminRequest)
             .ToList();
         result.Skipped = recordIds.Count - records.Count;
-        if (!await _runSemaphore.WaitAsync(BestBuyDefaults.ManualRunWait))
+        if (!await _shipmentRunLock.WaitAsync(BestBuyDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -184,7 +184,7 @@ public partial class BestBuyManager
         }
         finally
         {
-            _runSemaphore.Release();
+            _shipmentRunLock.Release();
         }
 
         return result;
@@ -236,7 +236,7 @@ public partial class BestBuyManager
         await _addressService.UpdateAddressAsync(address);
     }
 
-    #region Offer Upload
+    #region Connection details
 
     private static bool IsCarrierUsable(Carrier? carrier)
     {

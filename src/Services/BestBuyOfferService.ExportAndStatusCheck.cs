@@ -6,10 +6,10 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services;
 public partial class BestBuyOfferService
 {
     /// <summary>
-    /// Получить список ожидащих выгрузки офферов 
+    /// Gets the offers waiting to be uploaded
     /// </summary>
-    /// <param name="accountId">Id аккаунта</param>
-    /// <param name="maxCount">Максимальное количество элементов</param>
+    /// <param name="accountId">Account identifier</param>
+    /// <param name="maxCount">Maximum number of items</param>
     public async Task<IList<BestBuyOffer>> GetExportOffersAsync(int accountId, int maxCount)
     {
         var utcNow = DateTime.UtcNow;
@@ -27,11 +27,11 @@ public partial class BestBuyOfferService
     }
 
     /// <summary>
-    /// Получить список ожидащих проверки статуса в BestBuy
+    /// Gets the offers waiting for a status check on Best Buy
     /// </summary>
-    /// <param name="accountId">Id аккаунта</param>
-    /// <param name="checkedBeforeUtc">Последняя проверка статуса до этого времени</param>
-    /// <param name="maxCount">Максимальное количество элементов</param>
+    /// <param name="accountId">Account identifier</param>
+    /// <param name="checkedBeforeUtc">Last status check before this time</param>
+    /// <param name="maxCount">Maximum number of items</param>
     public async Task<IList<BestBuyOffer>> GetOffersForStatusCheckAsync(int accountId, DateTime checkedBeforeUtc, int maxCount)
     {
         return await _offerRepository.Table

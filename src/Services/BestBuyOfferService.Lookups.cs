@@ -8,18 +8,18 @@ using System.Threading.Tasks;
 namespace MelveVo.Plugin.Marketplace.BestBuy.Services
 {
     /// <summary>
-    /// Servicio para gestion de ofertas de Best Buy
+    /// Best Buy offer service
     /// </summary>
     public partial class BestBuyOfferService
     {
-        #region Metodos
+        #region Methods
 
         /// <summary>
-        /// Obtener oferta por SKU de producto
+        /// Gets an offer by product SKU
         /// </summary>
-        /// <param name="accountId">ID del account</param>
+        /// <param name="accountId">Account identifier</param>
         /// <param name="productSku">Product SKU</param>
-        /// <returns>Oferta o null</returns>
+        /// <returns>Offer or null</returns>
         public async Task<BestBuyOffer> GetOfferByProductSkuAsync(int accountId, string productSku)
         {
             if (string.IsNullOrWhiteSpace(productSku))
@@ -33,11 +33,11 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         }
 
         /// <summary>
-        /// Obtener oferta por referencia
+        /// Gets an offer by reference
         /// </summary>
-        /// <param name="accountId">ID del account</param>
-        /// <param name="reference">Referencia</param>
-        /// <returns>Oferta o null</returns>
+        /// <param name="accountId">Account identifier</param>
+        /// <param name="reference">Reference</param>
+        /// <returns>Offer or null</returns>
         public async Task<BestBuyOffer> GetOfferByReferenceAsync(int accountId, string reference)
         {
             if (string.IsNullOrWhiteSpace(reference))
@@ -49,11 +49,11 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         }
 
         /// <summary>
-        /// Obtener ofertas de un producto para un account
+        /// Gets the offers of a product for an account
         /// </summary>
-        /// <param name="productId">ID del producto</param>
-        /// <param name="accountId">ID del account</param>
-        /// <returns>Ofertas del producto</returns>
+        /// <param name="productId">Product identifier</param>
+        /// <param name="accountId">Account identifier</param>
+        /// <returns>Offers of the product</returns>
         public async Task<IList<BestBuyOffer>> GetOffersByProductIdAsync(int productId, int accountId = 0)
         {
             var query = _offerRepository.Table

@@ -8,7 +8,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Marketplace.BestBuy.Services
 {
     /// <summary>
-    /// Service to perform operations on PluginMelveVoMarketplaceBestBuyOffer
+    /// Service to perform operations on BestBuyOffer
     /// </summary>
     public partial class BestBuyOfferService
     {

@@ -236,7 +236,7 @@ public class BestBuyAccountController : BaseAdminController
         var model = await new AccountListModel().PrepareToGridAsync(searchModel, accounts, () => accounts.SelectAwait(async account =>
         {
             var offerCounts = new List<string>();
-            foreach (var (_, status, count) in counts.Where(item => item.Item1 == account.Id).OrderBy(item => item.Item2))
+            foreach (var (_, status, count) in counts.Where(item => item.AccountId == account.Id).OrderBy(item => item.StatusId))
                 offerCounts.Add(string.Format("{0}: {1}", await _localizationService.GetLocalizedEnumAsync(status), count));
 
             return new AccountModel
