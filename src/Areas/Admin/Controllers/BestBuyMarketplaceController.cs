@@ -176,7 +176,7 @@ public class BestBuyMarketplaceController : BaseAdminController
         model.HideTasksBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, BestBuyDefaults.HideTasksBlock);
         model.HideLicenseBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, BestBuyDefaults.HideLicenseBlock);
         await NotifyAboutLicenceAsync();
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/View/Configure.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.BestBuy/Areas/Admin/Views/Configure.cshtml", model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
