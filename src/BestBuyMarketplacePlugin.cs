@@ -174,9 +174,9 @@ public class BestBuyMarketplacePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     public override async Task UpdateAsync(string currentVersion, string targetVersion)
     {
         var settings = await _settingService.LoadSettingAsync<BestBuyMarketplaceSettings>();
-        if (settings.Version < 100)
+        if (settings.Version < PluginLog.ReleaseVersion)
         {
-            settings.Version = 100;
+            settings.Version = PluginLog.ReleaseVersion;
             await _settingService.SaveSettingAsync(settings, s => s.Version);
             await _settingService.ClearCacheAsync();
         }

@@ -48,7 +48,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         var menuItem = rootMenuItem.GetItemBySystemName(StandardMenuSystemNames.Plugins);
         if (menuItem != null)
         {
-            var mktMenuItem = new AdminMenuItem
+            var configurationMenuItem = new AdminMenuItem
             {
                 Title = await _localizationService.GetResourceAsync(BestBuyDefaults.ResourcePrefix + "MenuTitle"),
                 Url = BestBuyDefaults.ConfigurationRoutePath,
@@ -60,24 +60,24 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
                         StandardPermission.Plugins.MANAGE_PLUGINS
                     }
             };
-            menuItem.InsertAfter("Configuration", mktMenuItem);
+            menuItem.InsertAfter("Configuration", configurationMenuItem);
         }
 
-        var companyNode = rootMenuItem
+        var marketplacesNode = rootMenuItem
             .ChildNodes
             .FirstOrDefault(x => x.SystemName == "Marketplaces");
 
-        if (companyNode == null)
+        if (marketplacesNode == null)
         {
             // create it
-            companyNode = new AdminMenuItem
+            marketplacesNode = new AdminMenuItem
             {
                 Visible = true,
                 SystemName = "Marketplaces",
                 Title = "Marketplaces",
                 IconClass = "far fa-dot-circle"
             };
-            rootMenuItem.ChildNodes.Add(companyNode);
+            rootMenuItem.ChildNodes.Add(marketplacesNode);
         }
 
         //create parent node
@@ -88,10 +88,10 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
             SystemName = BestBuyDefaults.SystemName,
             IconClass = "far fa-circle"
         };
-        companyNode.ChildNodes.Add(pluginMenuItem);
+        marketplacesNode.ChildNodes.Add(pluginMenuItem);
 
         // Sort nodes
-        companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
+        marketplacesNode.ChildNodes = marketplacesNode.ChildNodes.OrderBy(p => p.Title).ToList();
 
         //nodes
 

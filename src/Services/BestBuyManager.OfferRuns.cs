@@ -273,13 +273,13 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
 
                     await CheckCatalogAsync(account, toSend.Where(offer => string.IsNullOrEmpty(offer.ProductSku)).ToList(), result);
 
-                    var offers2 = toSend
+                    var toUpload = toSend
                         .Where(offer => !string.IsNullOrEmpty(offer.ProductSku) &&
                             offer.Status is BestBuyOfferStatus.Pending or BestBuyOfferStatus.Active or BestBuyOfferStatus.Inactive)
                         .Select(offer => (offer, announced: true))
                         .ToList();
 
-                    await UploadOfferRowsAsync(account, offers2, result);
+                    await UploadOfferRowsAsync(account, toUpload, result);
                 }
             }
             finally

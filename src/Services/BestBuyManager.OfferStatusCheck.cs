@@ -75,14 +75,14 @@ public partial class BestBuyManager
                             offer.Status != BestBuyOfferStatus.Inactive
                                 ? await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChanged) +
                                   $"{GetOfferText(offer)}" +
-                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChanged3) +
+                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChangedOfferId) +
                                   offer.BestBuyOfferId +
-                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChanged5) +
+                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChangedProductSku) +
                                   offer.ProductSku +
-                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChanged6)
+                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChangedActive)
                                 : await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChanged) +
                                   GetOfferText(offer) +
-                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChangedTo) +
+                                  await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateWasChangedInactive) +
                                   offer.LastError,
                             null,
                             0, offer.ProductId, offer.Gtin);
@@ -134,7 +134,7 @@ public partial class BestBuyManager
                 await _logService.LogAsync(account, BestBuyLogType.Offer, BestBuyLogLevel.Error,
                     await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateRefreshFailed) +
                      GetOfferText(offer) +
-                     await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateRefreshFailed2) +
+                     await _localizationService.GetResourceAsync(BestBuyLocalizationDefaults.OfferStateRefreshFailedException) +
                      ex.Message,
                      ex.ToString(),
                      0, offer.ProductId, offer.Gtin);

@@ -200,9 +200,9 @@ public partial class BestBuyManager
         return value.Value ? "True" : "False";
     }
 
-    private static string OfferKey(BestBuyOffer other)
+    private static string OfferKey(BestBuyOffer offer)
     {
-        return $"{other.ProductId}{(other.CombinationId > 0 ? $":{other.CombinationId}" : string.Empty)}";
+        return $"{offer.ProductId}{(offer.CombinationId > 0 ? $":{offer.CombinationId}" : string.Empty)}";
     }
 
     private async Task<(Product offerProduct, ProductAttributeCombination combination)> ResolveLinkedProductAsync(BestBuyOffer offer)

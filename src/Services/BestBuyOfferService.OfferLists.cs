@@ -49,8 +49,8 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
                 .Where(offer => offer.AccountId == accountId
                     && offer.ImportId == null
                     && (offer.ProductSku == null || offer.ProductSku == string.Empty)
-                    && (offer.StatusId == 10
-                        || (offer.StatusId == 50
+                    && (offer.StatusId == (int)BestBuyOfferStatus.Pending
+                        || (offer.StatusId == (int)BestBuyOfferStatus.Error
                             && (offer.NextAttemptOnUtc == null
                                 || offer.NextAttemptOnUtc <= utcNow))))
                 .OrderBy(offer => offer.Id)
@@ -67,8 +67,8 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
         {
             var offers = await _offerRepository.Table
                 .Where(offer => offer.AccountId == accountId
-                    && (offer.StatusId == 30
-                        || offer.StatusId == 40))
+                    && (offer.StatusId == (int)BestBuyOfferStatus.Active
+                        || offer.StatusId == (int)BestBuyOfferStatus.Inactive))
                 .ToListAsync();
 
             return offers;

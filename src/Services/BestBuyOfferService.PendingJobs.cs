@@ -9,13 +9,13 @@ public partial class BestBuyOfferService
 {
     public async Task<bool> AnyPendingJobForAccountAsync(int accountId)
     {
-        return await _offerRepository.Table.AnyAsync(x => x.AccountId == accountId && (x.StatusId == 30 || x.StatusId == 40));
+        return await _offerRepository.Table.AnyAsync(x => x.AccountId == accountId && (x.StatusId == (int)BestBuyOfferStatus.Active || x.StatusId == (int)BestBuyOfferStatus.Inactive));
     }
 
     public async Task<int> RequeueAllInProgressAsync(int accountId)
     {
         var offers = await _offerRepository.Table
-            .Where(x => x.AccountId == accountId && (x.StatusId == 50 || x.StatusId == 60))
+            .Where(x => x.AccountId == accountId && (x.StatusId == (int)BestBuyOfferStatus.Error || x.StatusId == (int)BestBuyOfferStatus.Abandoned))
             .ToListAsync();
 
         foreach (var o in offers)

@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Marketplace.BestBuy.Services
     {
         public async Task<IList<BestBuyOffer>> GetNonInitializedOffersAsync(int accountId, int afterId, int count)
         {
-            return await _offerRepository.Table.Where(offer => offer.AccountId == accountId && offer.Id > afterId && offer.ImportId == null && (offer.StatusId == 30 || offer.StatusId == 40))
+            return await _offerRepository.Table.Where(offer => offer.AccountId == accountId && offer.Id > afterId && offer.ImportId == null && (offer.StatusId == (int)BestBuyOfferStatus.Active || offer.StatusId == (int)BestBuyOfferStatus.Inactive))
                 .OrderBy(offer => offer.Id)
                 .Take(count)
                 .ToListAsync();
